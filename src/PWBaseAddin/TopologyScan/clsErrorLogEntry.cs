@@ -7,8 +7,6 @@ using PWID.Enumerations;
 using PWID.Interfaces;
 
 using PWUtil5;
-using PWUtil5.Shapes;
-using PWUtil5.Controls.Shapes;
 
 namespace PWBaseAddin.TopologyScan
 {

@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 
 using PWUtil5;
-using PWUtil5.Controls;
 
 using PWBaseAddin.BaseClasses;
 using PWID.Interfaces;

@@ -18,9 +18,6 @@ using PWUtil5;
 
 namespace PWBaseAddin.TopologyScan.Classes
 {
-  public delegate void DelegateOnActionActiveChange(Object source, bool value);
-  public delegate void DelegateOnNodeAction(Object source, clsTopologyNode node);
-
   public class clsScanEngine : clsPWBaseClass, IScanEngineConnectHandler
   {
     private System.Collections.Hashtable m_ConnectedProjectIdCol = null;

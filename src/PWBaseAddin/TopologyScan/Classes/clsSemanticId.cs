@@ -1,10 +1,6 @@
 using Fdt;
-using Fdt.Datatypes;
 using Fdt.Dtm.Network;
-using Fdt.Dtm.Network.Device;
-using Fdt.Dtm.Network.Parameter;
 using PWBaseAddin;
-using PWBaseAddin.Base;
 using PWBaseAddin.BaseClasses;
 using PWBaseAddin.TopologyScan;
 using PWBaseAddin.TopologyScan.Classes;
@@ -218,11 +214,7 @@ namespace PWBaseAddin.TopologyScan.Classes
                     }
                     break;
                 case enumSemanticId.IdDeviceTag:
-                case enumSemanticId.IdTypeID:
-                case enumSemanticId.IdHardwareRevision:
-                case enumSemanticId.IdSoftwareRevision:
                 case enumSemanticId.IdSerialNumber:
-                case enumSemanticId.IdManufacturer:
                 case enumSemanticId.IdAddress:
                     break;
 

@@ -1,10 +1,6 @@
 using Fdt;
-using Fdt.Datatypes;
 using Fdt.Dtm.Network;
-using Fdt.Dtm.Network.Device;
-using Fdt.Dtm.Network.Parameter;
 using PWBaseAddin;
-using PWBaseAddin.Base;
 using PWBaseAddin.BaseClasses;
 using PWBaseAddin.TopologyScan;
 using PWBaseAddin.TopologyScan.Classes;

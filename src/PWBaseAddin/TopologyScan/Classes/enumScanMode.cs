@@ -7,6 +7,7 @@ namespace PWBaseAddin.TopologyScan.Classes
 	{
 		Scan,
 		Verify,
-		Lifelist
+		Lifelist,
+		New
 	}
 }

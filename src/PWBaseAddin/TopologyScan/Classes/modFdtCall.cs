@@ -180,6 +180,30 @@ namespace PWBaseAddin.TopologyScan.Classes
       return (channelcol);
     }
 
+
+    /// <summary>
+    /// Returns null on failure. The FDT channel collection is 1-based.
+    /// </summary>
+    public static IFdtChannel get_Item(IQuaneVelProjectNode node, IFdtChannelCollection channelcollection, object index)
+    {
+      IFdtChannel channel = null;
+
+      PWDebug.TraceFdtIn ("IFdtChannelCollection->get_Item", node);
+      try
+      {
+        channel = channelcollection[index];
+        m_LastError = "";
+      }
+      catch (Exception e)
+      {
+        m_LastError = "Error in IFdtChannelCollection->get_Item(" + e.Message + ")";
+        PWDebug.ShowData (null, node, 1, m_LastError);
+        channel = null;
+      }
+      PWDebug.TraceFdtOut ("IFdtChannelCollection->get_Item RETURN: " + (channel != null ? "channel " + index.ToString() : "NULL"), node);
+      return (channel);
+    }
+
    
     /// <summary>
     /// Returns null on exception, not "", so callers must handle null as the failure value.

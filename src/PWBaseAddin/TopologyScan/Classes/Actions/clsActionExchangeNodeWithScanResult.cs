@@ -142,7 +142,7 @@ namespace PWBaseAddin.TopologyScan.Classes.Actions
             {
                 parentNode = m_ParentNode.ProjectNode;
             }
-            clsActionAddDeviceWithParameter clsActionAddDeviceWithParameter = new clsActionAddDeviceWithParameter(Addin, m_Node, parentNode, m_CatalogueMatch.CatalogueNode, m_IdList, verbose: false);
+            clsActionAddDeviceWithParameter clsActionAddDeviceWithParameter = new clsActionAddDeviceWithParameter(Addin, m_Node, parentNode, m_CatalogueMatch.CatalogueNode, m_IdList, hardwareident: false);
             clsActionAddDeviceWithParameter.StateChanged += AddDeviceWithParameter_StateChanged;
             clsActionAddDeviceWithParameter.StartAction();
         }
@@ -155,7 +155,7 @@ namespace PWBaseAddin.TopologyScan.Classes.Actions
                 case enumActionState.Done:
                     // The new project device is bound to the existing topology node instead of
                     // creating a new node.
-                    m_Node.SetProjectNodeInfo(clsActionAddDeviceWithParameter.NewDevice, force: false);
+                    m_Node.SetProjectNodeInfo(clsActionAddDeviceWithParameter.NewDevice, addchannelflag: false);
                     clsActionAddDeviceWithParameter.StateChanged -= AddDeviceWithParameter_StateChanged;
                     clsActionAddDeviceWithParameter.Dispose();
                     m_State = enumState.Done;

@@ -12,6 +12,7 @@ using PWUtil5;
 using PWBaseAddin.ActionClasses;
 using PWBaseAddin.BaseClasses;
 using Fdt.Dtm;
+using IDtm = Fdt.Dtm.IDtm;
 
 namespace PWBaseAddin.TopologyScan.Classes.Actions
 {
