@@ -8,7 +8,6 @@ namespace Jigfdt.Fdt100 {
 /// </summary>
 [ComImport]
 [Guid("036D1489-387B-11D4-86E1-00E0987270B9")]
-[TypeIdentifier]
 public interface IDtmChannel
 {
 	[DispId(1)]

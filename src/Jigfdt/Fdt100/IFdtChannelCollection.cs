@@ -10,7 +10,6 @@ namespace Jigfdt.Fdt100
 	/// Count gives the number of channels.
 	/// </summary>
 	[Guid("E4F31A10-45BF-11D4-BBB3-0060080993FF")]
-	[TypeIdentifier]
 	[ComImport]
 	public interface IFdtChannelCollection : IEnumerable
 	{

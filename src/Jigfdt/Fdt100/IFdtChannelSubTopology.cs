@@ -9,7 +9,6 @@ namespace Jigfdt.Fdt100
 	/// scan request.
 	/// </summary>
 	[Guid("036D1484-387B-11D4-86E1-00E0987270B9")]
-	[TypeIdentifier]
 	[ComImport]
 	public interface IFdtChannelSubTopology
 	{

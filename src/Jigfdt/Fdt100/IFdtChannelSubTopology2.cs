@@ -10,7 +10,6 @@ namespace Jigfdt.Fdt100
 	/// children.
 	/// </summary>
 	[Guid("6359FBF1-D373-4202-90E8-E696C37739D4")]
-	[TypeIdentifier]
 	[ComImport]
 	public interface IFdtChannelSubTopology2
 	{
