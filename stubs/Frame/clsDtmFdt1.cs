@@ -209,7 +209,10 @@ namespace FrameStandIn
         }
     }
 
-    /// <summary>FDT 1.2.1 channel: scans per protocol (busCategory) and reports a provisional, then a final result.</summary>
+    /// <summary>
+    /// FDT 1.2.1 channel: scans per protocol (busCategory); a scan that takes time reports a
+    /// provisional result before the final one.
+    /// </summary>
     public class clsFdtChannel121 : clsFdtChannel, IFdtChannelScan
     {
         public clsFdtChannel121(clsFrameProjectNode channel) : base(channel)
@@ -230,11 +233,11 @@ namespace FrameStandIn
             Channel.Frame.RunLater(invokeId, () =>
             {
                 string devices = ScanBus(new List<QuaneVelProtocol> { protocol });
-                Device.Notify<IDtmScanEvents>(observer => observer.OnScanResponse(invokeId, devices == null ? "" : clsBusDevice.Response("provisional", devices)));
-                if (devices != null)
+                if (devices != null && Channel.Frame.ScanTime > 0)
                 {
-                    Device.Notify<IDtmScanEvents>(observer => observer.OnScanResponse(invokeId, clsBusDevice.Response("final", devices)));
+                    Device.Notify<IDtmScanEvents>(observer => observer.OnScanResponse(invokeId, clsBusDevice.Response("provisional", devices)));
                 }
+                Device.Notify<IDtmScanEvents>(observer => observer.OnScanResponse(invokeId, devices == null ? "" : clsBusDevice.Response("final", devices)));
             });
             return true;
         }

@@ -21,8 +21,7 @@ namespace FrameStandIn
         private readonly clsFrame m_Frame;
         private readonly clsFrameCatalogueNode m_CatalogueNode;
         private readonly List<object> m_Observers = new List<object>();
-        private string m_Caption;
-        private string m_Tagname = "";
+        private string m_Tagname;
         private string m_Address = "";
         private QuaneVelEnumNodeOnlineState m_OnlineState = QuaneVelEnumNodeOnlineState.Offline;
         private object m_Dtm;
@@ -33,7 +32,6 @@ namespace FrameStandIn
         internal clsFrameProjectNode(clsFrame frame, clsFrameProjectNode container, clsFrameCatalogueNode catnode, string tagname)
             : this(frame, container, catnode, tagname, QuaneVelEnumProjectNodeTyp.Device)
         {
-            m_Tagname = tagname;
             foreach (string channelname in catnode.ChannelNames)
             {
                 ChildList.Add(new clsFrameProjectNode(frame, this, catnode, channelname, catnode.ChannelNames.Count == 1 ? QuaneVelEnumProjectNodeTyp.CommunicationChannel : QuaneVelEnumProjectNodeTyp.Gateway));
@@ -45,7 +43,7 @@ namespace FrameStandIn
             m_Frame = frame;
             Container = container;
             m_CatalogueNode = catnode;
-            m_Caption = caption;
+            m_Tagname = caption;
             NodeTyp = nodetyp;
             Id = clsGuid.GetGuid(false);
             ChildList = new List<clsFrameProjectNode>();
@@ -122,7 +120,8 @@ namespace FrameStandIn
             }
         }
 
-        internal void SetAddress(string address)
+        /// <summary>Sets the bus address, as the user does in the frame.</summary>
+        public void SetAddress(string address)
         {
             m_Address = address;
             Raise(AddressEvent);
@@ -265,10 +264,10 @@ namespace FrameStandIn
             get { return m_CatalogueNode; }
         }
 
-        /// <summary>A device shows its tag, a channel its channel name.</summary>
+        /// <summary>The tag of a device, the name of a channel.</summary>
         public string Caption
         {
-            get { return NodeTyp == QuaneVelEnumProjectNodeTyp.Device ? m_Tagname : m_Caption; }
+            get { return m_Tagname; }
         }
 
         public string Address
