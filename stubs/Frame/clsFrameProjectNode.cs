@@ -186,7 +186,7 @@ namespace FrameStandIn
                 }
                 if (Container != null ? FindBusDevice() == null : !Plugged)
                 {
-                    string message = "Connection of " + Caption + " failed: no device answers at address <" + m_Address + ">";
+                    string message = "Connection of " + Caption + " failed: " + (Container != null ? "no device answers at address <" + m_Address + ">" : "hardware not plugged");
                     m_Frame.AddError(this, message);
                     throw new QuaneVelException(message);
                 }
