@@ -1,8 +1,8 @@
 // Stand-in for FDT 1.x device drivers (DTMs): an FDT 1.2.1 DTM (IDtm) whose channels scan with
 // IFdtChannelScan, and an FDT 1.2 DTM (IDtm2) whose channels scan with IFdtChannelSubTopology. Both
 // answer from the devices on their channels' buses, set the addresses of the devices below them,
-// keep their own bus address as parameter and identify the device at that address. Answers run on
-// a worker thread and reach the frame's callback observers of the DTM's project node.
+// keep their own bus address as parameter and identify the device at that address. Answers come
+// later on the frame's thread and reach the frame's callback observers of the DTM's project node.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -137,7 +137,7 @@ namespace FrameStandIn
         }
     }
 
-    /// <summary>A channel of an FDT 1.x DTM: its path is the channel's name.</summary>
+    /// <summary>A channel of an FDT 1.x DTM: its path is the DTM's name of the channel.</summary>
     public abstract class clsFdtChannel : IFdtChannel, IFdtChannelSubTopology2
     {
         private const string CDEVICELISTNS = "x-schema:DTMDeviceListSchema.xml";
@@ -158,7 +158,7 @@ namespace FrameStandIn
 
         public string GetChannelPath()
         {
-            return Channel.Caption;
+            return Channel.ChannelName;
         }
 
         /// <summary>Sets the bus address of each listed device; errorInfo is "ok" or why it was refused.</summary>

@@ -1,6 +1,6 @@
-// Stand-in for an FDT 2.0 device driver (DTM): a communication DTM whose channels scan their bus per
-// protocol with progress, or a device DTM that identifies the device at its address. Answers run on
-// a worker thread, which also calls the callbacks.
+// Stand-in for FDT 2.0 device drivers (DTMs): a communication DTM whose channels scan their bus per
+// protocol with progress, and a device DTM that identifies the device at its address. Answers and
+// callbacks come later on the frame's thread.
 using System;
 using System.Collections.Generic;
 
@@ -15,7 +15,8 @@ using PWID.Interfaces;
 
 namespace FrameStandIn
 {
-    public class clsDtmFdt20 : IDtm, IChannels, IHardwareInformation
+    /// <summary>FDT 2.0 communication DTM: its channels are the channel nodes of its project node.</summary>
+    public class clsDtmFdt20 : IDtm, IChannels
     {
         private readonly clsFrameProjectNode m_Node;
 
@@ -24,15 +25,14 @@ namespace FrameStandIn
             m_Node = node;
         }
 
-        /// <summary>A DTM with channel nodes has channels; one without identifies its device.</summary>
         public IChannels Channels
         {
-            get { return m_Node.Children.Count > 0 ? this : null; }
+            get { return this; }
         }
 
         public IHardwareInformation HardwareInformation
         {
-            get { return m_Node.Children.Count == 0 ? this : null; }
+            get { return null; }
         }
 
         public IDictionary<string, ICommunicationChannel> CommunicationChannels
@@ -42,10 +42,31 @@ namespace FrameStandIn
                 Dictionary<string, ICommunicationChannel> channels = new Dictionary<string, ICommunicationChannel>();
                 foreach (IQuaneVelProjectNode channel in m_Node.Children)
                 {
-                    channels.Add(channel.Caption, new clsCommunicationChannel20((clsFrameProjectNode)channel));
+                    channels.Add(((clsFrameProjectNode)channel).ChannelName, new clsCommunicationChannel20((clsFrameProjectNode)channel));
                 }
                 return channels;
             }
+        }
+    }
+
+    /// <summary>FDT 2.0 device DTM: it has no channels and identifies the device at its address.</summary>
+    public class clsDtmFdt20Device : IDtm, IHardwareInformation
+    {
+        private readonly clsFrameProjectNode m_Node;
+
+        public clsDtmFdt20Device(clsFrameProjectNode node)
+        {
+            m_Node = node;
+        }
+
+        public IChannels Channels
+        {
+            get { return null; }
+        }
+
+        public IHardwareInformation HardwareInformation
+        {
+            get { return this; }
         }
 
         /// <summary>Needs a connected device; no device at the address ends the scan with an exception.</summary>
@@ -83,7 +104,7 @@ namespace FrameStandIn
         }
     }
 
-    /// <summary>A channel of an FDT 2.0 communication DTM; its key is the channel's name.</summary>
+    /// <summary>A channel of an FDT 2.0 communication DTM; its key is the DTM's name of the channel.</summary>
     public class clsCommunicationChannel20 : ICommunicationChannel, IScanning
     {
         private readonly clsFrameProjectNode m_Channel;

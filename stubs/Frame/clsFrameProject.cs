@@ -132,22 +132,25 @@ namespace FrameStandIn
         }
 
         /// <summary>
-        /// Runs the answer of a device driver on a worker thread once ScanTime has passed, unless
-        /// the request key was cancelled before.
+        /// Runs the answer of a device driver on the GUI thread once ScanTime has passed, unless the
+        /// request key was cancelled before. A DTM calls its frame on the frame's thread.
         /// </summary>
         internal void RunLater(object key, Action answer)
         {
             ThreadPool.QueueUserWorkItem(state =>
             {
                 Thread.Sleep(ScanTime);
-                lock (m_CancelledRequests)
+                Post(() =>
                 {
-                    if (m_CancelledRequests.Remove(key))
+                    lock (m_CancelledRequests)
                     {
-                        return;
+                        if (m_CancelledRequests.Remove(key))
+                        {
+                            return;
+                        }
                     }
-                }
-                Run(answer);
+                    answer();
+                });
             });
         }
 

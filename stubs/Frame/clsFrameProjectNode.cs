@@ -44,6 +44,7 @@ namespace FrameStandIn
             Container = container;
             m_CatalogueNode = catnode;
             m_Tagname = caption;
+            ChannelName = caption;
             NodeTyp = nodetyp;
             Id = clsGuid.GetGuid(false);
             ChildList = new List<clsFrameProjectNode>();
@@ -62,6 +63,9 @@ namespace FrameStandIn
         internal clsFrameProjectNode Container { get; private set; }
 
         internal List<clsFrameProjectNode> ChildList { get; private set; }
+
+        /// <summary>The DTM's name of this channel, which the user's caption may differ from.</summary>
+        internal string ChannelName { get; private set; }
 
         internal clsFrame Frame
         {

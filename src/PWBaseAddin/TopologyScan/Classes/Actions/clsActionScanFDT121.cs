@@ -933,9 +933,9 @@ namespace PWBaseAddin.TopologyScan.Classes.Actions
 			clsTopologyNode node = m_TopologyNode;
 			if (node != null)
 			{
-				// FDT reports percent as 0..100. It is scaled by ten for the progress callback, so
-				// 75 becomes 7 (integer division).
-				OnScanProgress(this, node, percent / 10, m_ProgressText);
+				// FDT reports percent as 0..100, which OnScanProgress maps into the state's 10-point
+				// slot, so 75 becomes 7 (integer division).
+				OnScanProgress(this, node, percent, m_ProgressText);
 				node.TriggerScanActive();
 			}
 		}
