@@ -37,6 +37,7 @@ namespace Tests
         {
             using (clsTestProject test = new clsTestProject())
             {
+                test.Pressure.UseCases.Add(QuaneVelEnumDeviceUseCase.LoadFromDevice);
                 clsFrameProjectNode master = test.AddMaster(test.Master121, "M",
                     clsTestProject.BusDevice("5", "26", "0x0815", "PT-1"),
                     clsTestProject.BusDevice("7", "26", "0x0816", "TT-1"),
@@ -65,7 +66,7 @@ namespace Tests
                 Assert.Equal(100, progress.Max());
                 Assert.Equal(100, progress.Last());
                 Assert.Equal(QuaneVelEnumNodeOnlineState.Offline, master.OnlineState);
-                Assert.Contains("Disconnect M", test.Frame.Log);
+                Assert.Equal(new[] { "Upload PT-1", "Disconnect PT-1", "Disconnect M" }, test.Frame.Log.Where(line => line.StartsWith("Upload") || line.StartsWith("Disconnect")));
             }
         }
 

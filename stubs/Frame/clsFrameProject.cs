@@ -42,10 +42,15 @@ namespace FrameStandIn
 
         /// <summary>
         /// Adds a device of the catalogue type under parent, or as a root of the project when parent
-        /// is null. A device given as parent takes the new device into its first channel.
+        /// is null. A device given as parent takes the new device into its first channel. Only a
+        /// type of the device catalogue is installed and can be added.
         /// </summary>
         public clsFrameProjectNode AddNode(IQuaneVelProjectNode parent, IQuaneVelCatalogueNode catnode, string tagname = null)
         {
+            if (!Catalogue.Nodes.Contains(catnode))
+            {
+                throw new QuaneVelException(catnode.Name + " is not installed");
+            }
             clsFrameProjectNode container = (clsFrameProjectNode)parent;
             if (container != null && container.NodeTyp == QuaneVelEnumProjectNodeTyp.Device)
             {
