@@ -230,6 +230,7 @@ namespace FrameStandIn
             {
                 return false;
             }
+            Channel.Frame.WriteLog("ScanRequest " + Channel.Caption);
             Channel.Frame.RunLater(invokeId, () =>
             {
                 string devices = ScanBus(new List<QuaneVelProtocol> { protocol });

@@ -131,6 +131,7 @@ namespace FrameStandIn
             }
             QuaneVelProtocol protocol = new QuaneVelProtocol(request.ProtocolId.ToString(), "");
             clsFrameResult result = new clsFrameResult(asyncState);
+            m_Channel.Frame.WriteLog("ScanRequest " + m_Channel.Caption);
             m_Channel.Frame.RunLater(result, () =>
             {
                 progressCallback(new ProgressInfo(50), asyncState);

@@ -638,6 +638,8 @@ public class clsTopologyNode : clsPWBaseClass
                             }
                         }
                     }
+                else
+                    aresult.SetAsCompleted(null, false);
                 }
             catch(Exception ex)
                 {
