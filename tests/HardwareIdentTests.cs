@@ -18,7 +18,7 @@ namespace Tests
     /// </summary>
     public class HardwareIdentTests
     {
-        private static clsFrameCatalogueNode Candidate(clsTestProject test, string name, string devicetype, QuaneVelProtocol protocol, bool fdt20info, Func<clsFrameProjectNode, object> dtmfactory)
+        internal static clsFrameCatalogueNode Candidate(clsTestProject test, string name, string devicetype, QuaneVelProtocol protocol, bool fdt20info, Func<clsFrameProjectNode, object> dtmfactory)
         {
             clsFrameCatalogueNode type = new clsFrameCatalogueNode(name, QuaneVelEnumObjectTyp.CT_Device, dtmfactory)
             {
@@ -32,7 +32,7 @@ namespace Tests
         }
 
         /// <summary>A device that the bus scan reports with its manufacturer only.</summary>
-        private static clsBusDevice Valve(QuaneVelProtocol protocol)
+        internal static clsBusDevice Valve(QuaneVelProtocol protocol)
         {
             return new clsBusDevice("5", "26", "", protocol) { IdentDeviceType = "0x0A02", Tag = "YV-1" };
         }

@@ -113,14 +113,18 @@ namespace Tests
                     pressure.SetAddress("6");
                     pressure.EndSetTagname(pressure.BeginSetTagname("", "P9", null, null));
                 });
-                // No device answers at address 6: the frame reports the failed connection.
-                test.OnGui(() => pressure.BeginSetOnlineState("", QuaneVelEnumNodeOnlineState.Online, false, null, null));
+                bool ongui = false;
+                node.ErrorLogList.CollectionChanged += (sender, e) => ongui = !test.Frame.GUIThreadInvoker.InvokeRequired;
+                // No device answers at address 6: the frame reports the failed connection, here on
+                // the test's thread.
+                pressure.BeginSetOnlineState("", QuaneVelEnumNodeOnlineState.Online, false, null, null);
                 test.Settle();
 
                 Assert.Equal(2, changes);
                 Assert.Equal("6", node.DeviceAddress);
                 Assert.Equal("P9", node.DeviceTag);
                 Assert.Contains("no device answers at address <6>", Assert.Single(node.ErrorLogList).ErrorText);
+                Assert.True(ongui);
                 Assert.Empty(test.Node("M").ErrorLogList);
             }
         }

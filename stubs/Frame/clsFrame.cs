@@ -199,6 +199,7 @@ namespace FrameStandIn
             }
             if (e.Cancel)
             {
+                WriteLog("MessageBox answered by the add-in: " + text + " -> " + e.MsgReturn);
                 return e.MsgReturn;
             }
             WriteLog("MessageBox: " + text + " -> " + MessageBoxAnswer);

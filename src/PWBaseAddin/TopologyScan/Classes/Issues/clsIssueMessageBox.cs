@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using PWBaseAddin.BaseClasses;
 using PWBaseAddin.TopologyScan.Interfaces;
 using PWID.Enumerations;
@@ -124,8 +125,9 @@ namespace PWBaseAddin.TopologyScan.Classes.Issues
                                     {
                                         node.AddMessage(m_MsgBoxData);
 
-                                        // replace issue
-                                        foreach (clsIssueBase i in node.IssueList)
+                                        // replace issue; a copy of the list is walked, because
+                                        // closing a box removes it from node.IssueList
+                                        foreach (clsIssueBase i in new List<clsIssueBase>(node.IssueList))
                                         {
                                             clsIssueMessageBox box = i as clsIssueMessageBox;
 
@@ -142,9 +144,7 @@ namespace PWBaseAddin.TopologyScan.Classes.Issues
                                                     {
                                                         box.ApplySameDeviceType = false; // don't ask again!
                                                         // Setting State recurses into OnStateChange, which
-                                                        // removes that box from node.IssueList while this
-                                                        // loop enumerates it; List enumeration throws after
-                                                        // such a change.
+                                                        // removes that box from node.IssueList.
                                                         box.State = enumIssueState.Changed;
                                                     }
 
