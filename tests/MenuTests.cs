@@ -111,12 +111,19 @@ namespace Tests
             clsTopologyNode node = test.Node(tag);
             List<Control> old = Popups(test);
             IAsyncResult shown = test.Frame.GUIThreadInvoker.BeginInvoke(new Action(() => node.ShowContextMenu(form, new Point(10, 10))));
-            Dictionary<string, Tuple<Point, bool>> items = WaitForItem(test, old, "DTM functions");
-            Dictionary<string, bool> enabled = items.ToDictionary(item => item.Key, item => item.Value.Item2);
-            Click(path.Length == 0 ? new Point(250, 250) : items[path[0]].Item1);
-            foreach (string text in path.Skip(1))
+            Dictionary<string, bool> enabled = WaitForItem(test, old, "DTM functions").ToDictionary(item => item.Key, item => item.Value.Item2);
+            // A click that comes before the menu takes the mouse is lost and repeated.
+            for (int step = 0; step < Math.Max(path.Length, 1); step++)
             {
-                Click(WaitForItem(test, old, text)[text].Item1);
+                string next = step + 1 < path.Length ? path[step + 1] : null;
+                for (int attempt = 0; attempt < 5 && (next == null ? !shown.IsCompleted : !OpenItems(test, old).ContainsKey(next)); attempt++)
+                {
+                    Click(path.Length == 0 ? new Point(250, 250) : WaitForItem(test, old, path[step])[path[step]].Item1);
+                    for (int wait = 0; wait < 50 && (next == null ? !shown.IsCompleted : !OpenItems(test, old).ContainsKey(next)); wait++)
+                    {
+                        Thread.Sleep(20);
+                    }
+                }
             }
             Assert.True(shown.AsyncWaitHandle.WaitOne(5000), "The menu did not close.");
             test.OnGui(() => form.Dispose());
