@@ -241,8 +241,8 @@ namespace PWBaseAddin.TopologyScan.Classes.Actions
                                         continue;
                                     }
                                     text = modFdtCall.GetChannelPath(m_ParentProjectNode, iFdtChannel);
-                                    // The first path segment is removed, and the rest is compared
-                                    // in lower case with the caption of the parent channel.
+                                    // The path is cut after its first segment, which is compared
+                                    // with the caption of the parent channel.
                                     clsStringUtil.NextString(ref text, "/", ref tmp, toLwr: true);
                                     if (text == parentLcn)
                                     {
