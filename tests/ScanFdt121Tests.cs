@@ -70,6 +70,29 @@ namespace Tests
             }
         }
 
+        /// <summary>The first added node only starts the minute; a later one after it saves, once.</summary>
+        [Theory]
+        [InlineData(true, 1)]
+        [InlineData(false, 0)]
+        public void AddingNodesSavesASafetyCopyAtMostOnceAMinute(bool dosafecopy, int saves)
+        {
+            using (clsTestProject test = new clsTestProject())
+            {
+                test.Addin.DoSafeCopy = dosafecopy;
+                test.AddMaster(test.Master121, "M",
+                    clsTestProject.BusDevice("5", "26", "0x0815", "PT-1"),
+                    clsTestProject.BusDevice("7", "26", "0x0816", "TT-1"));
+                test.CreateEngine();
+                test.OnGui(() => test.Engine.TriggerSafeCopy());
+                Assert.DoesNotContain("SaveProject", test.Frame.Log);
+                typeof(clsScanEngine).GetField("m_LastSafeCopy", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).SetValue(test.Engine, System.DateTime.Now.AddMinutes(-2));
+
+                test.Scan();
+
+                Assert.Equal(saves, test.Frame.Log.Count(line => line == "SaveProject"));
+            }
+        }
+
         [Fact]
         public void ProvisionalResultIsFollowedByTheFinalOne()
         {
