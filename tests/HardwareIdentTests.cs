@@ -5,7 +5,6 @@ using System.Threading;
 using Fdt.Dtm;
 using FrameStandIn;
 using PWBaseAddin.TopologyScan.Classes;
-using PWBaseAddin.TopologyScan.Classes.Issues;
 using PWID.Classes;
 using PWID.Enumerations;
 using Xunit;

@@ -3,13 +3,11 @@ using System.Linq;
 
 using Fdt.Dtm;
 using FrameStandIn;
-using PWBaseAddin.TopologyScan;
 using PWBaseAddin.TopologyScan.Classes;
 using PWBaseAddin.TopologyScan.Classes.Issues;
 using PWBaseAddin.TopologyScan.Interfaces;
 using PWID.Classes;
 using PWID.Enumerations;
-using PWID.Interfaces;
 using Xunit;
 
 namespace Tests

@@ -1,7 +1,6 @@
 using System.Linq;
 
 using FrameStandIn;
-using PWBaseAddin.TopologyScan;
 using PWBaseAddin.TopologyScan.Classes;
 using PWBaseAddin.TopologyScan.Classes.Issues;
 using PWBaseAddin.TopologyScan.Interfaces;

@@ -4,7 +4,6 @@ using System;
 using System.Collections.Generic;
 using System.Security;
 
-using Fdt;
 using Fdt.Dtm;
 using Fdt.Dtm.Network;
 using PWID.Classes;
