@@ -169,15 +169,8 @@ namespace FrameStandIn
             foreach (XmlElement device in doc.GetElementsByTagName("Device", CDEVICELISTNS))
             {
                 XmlElement busaddress = (XmlElement)device.GetElementsByTagName("BusAddress", CDEVICELISTNS)[0];
-                clsFrameProjectNode child = null;
-                foreach (IQuaneVelProjectNode node in Channel.Children)
-                {
-                    if (node.Id == device.GetAttribute("systemTag", CFDTNS))
-                    {
-                        child = (clsFrameProjectNode)node;
-                    }
-                }
-                bool ok = child != null && busaddress != null && Channel.SetChildAddress(child, busaddress.GetAttribute("busAddress", CFDTNS));
+                clsFrameProjectNode child = Device.FindChild(device.GetAttribute("systemTag", CFDTNS));
+                bool ok = child != null && child.Container == Channel && busaddress != null && Channel.SetChildAddress(child, busaddress.GetAttribute("busAddress", CFDTNS));
                 device.SetAttribute("errorInfo", ok ? "ok" : "address refused");
             }
             return doc.OuterXml;

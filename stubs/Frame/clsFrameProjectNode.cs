@@ -150,7 +150,7 @@ namespace FrameStandIn
         }
 
         /// <summary>The device with the given id in one of the channels of this device, or null.</summary>
-        private clsFrameProjectNode FindChild(string childid)
+        internal clsFrameProjectNode FindChild(string childid)
         {
             foreach (clsFrameProjectNode channel in Children)
             {
