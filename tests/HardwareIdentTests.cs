@@ -4,7 +4,9 @@ using System.Threading;
 
 using Fdt.Dtm;
 using FrameStandIn;
+using Jigfdt.Fdt100;
 using PWBaseAddin.TopologyScan.Classes;
+using PWBaseAddin.TopologyScan.Interfaces;
 using PWID.Classes;
 using PWID.Enumerations;
 using Xunit;
@@ -60,24 +62,44 @@ namespace Tests
             }
         }
 
+        /// <summary>A device DTM that refuses every hardware identification request.</summary>
+        internal class clsRefusingDtm : clsDtmFdt121, IDtmHardwareIdentification
+        {
+            public clsRefusingDtm(clsFrameProjectNode node) : base(node)
+            {
+            }
+
+            bool IDtmHardwareIdentification.ScanHardwareRequest(string invokeId, string scanRequest)
+            {
+                return false;
+            }
+
+            bool IDtmHardwareIdentification.CancelAction(string invokeId)
+            {
+                return true;
+            }
+        }
+
         public enum enumFault
         {
             NoIdentification,
             NotConnectable,
-            NoTransformation
+            NoTransformation,
+            Refused
         }
 
         [Theory]
         [InlineData(enumFault.NoIdentification, "Manufacturer Ident: IDtmHardwareIdentification not supported!")]
         [InlineData(enumFault.NotConnectable, "Connection of YV-1 failed: no device answers at address <5>")]
         [InlineData(enumFault.NoTransformation, "No xsl transformation available.")]
+        [InlineData(enumFault.Refused, "Manufacturer Ident: IDtmHardwareIdentification.ScanHardwareRequest returned false!")]
         public void FailedIdentificationEndsInAPlaceholderWithItsIssue(enumFault fault, string log)
         {
             using (clsTestProject test = new clsTestProject())
             {
                 // Without a transformation: an FDT 2.0 master scans HART for FDT 1.x candidates.
                 QuaneVelProtocol protocol = fault == enumFault.NoTransformation ? clsFrame.Hart : clsFrame.Profibus;
-                Func<clsFrameProjectNode, object> dtm = node => fault == enumFault.NoIdentification ? new object() : new clsDtmFdt121(node);
+                Func<clsFrameProjectNode, object> dtm = node => fault == enumFault.NoIdentification ? new object() : fault == enumFault.Refused ? new clsRefusingDtm(node) : new clsDtmFdt121(node);
                 Candidate(test, "Valve A", "0x0A01", protocol, true, dtm);
                 Candidate(test, "Valve B", "0x0A02", protocol, true, dtm);
                 clsFrameCatalogueNode mastertype = test.Master("FDT 2.0 master", node => new clsDtmFdt20(node), "Channel1");
@@ -100,6 +122,41 @@ namespace Tests
                 Assert.Equal("DeviceMatch: Error setting device address %s.", placeholder.IssueList.Select(issue => issue.IssueType + ": " + issue.Reason).Single());
                 Assert.Equal(new[] { log }, placeholder.ErrorLogList.Select(entry => entry.ErrorText));
                 Assert.Empty(master.Children[0].Children);
+            }
+        }
+
+        [Fact]
+        public void VerifyReportsARefusedIdentificationAndFinishes()
+        {
+            using (clsTestProject test = new clsTestProject())
+            {
+                Candidate(test, "Valve A", "0x0A01", clsFrame.Profibus, false, node => new clsRefusingDtm(node));
+                Candidate(test, "Valve B", "0x0A02", clsFrame.Profibus, false, node => new clsRefusingDtm(node));
+                test.AddMaster(test.Master121, "M", Valve(clsFrame.Profibus));
+                test.CreateEngine();
+
+                test.Scan(null, enumScanMode.Verify);
+
+                Assert.Contains(test.Frame.Log, line => line.Contains("The device reported the following error: <Manufacturer Ident: IDtmHardwareIdentification.ScanHardwareRequest returned false!>."));
+                Assert.Equal(new[] { "Add Valve A", "Remove YV-1" }, test.Frame.Log.Where(line => line.StartsWith("Add ") || line.StartsWith("Remove ")));
+            }
+        }
+
+        [Fact]
+        public void VerifyRemovesTheCandidateWhoseAddressIsRefused()
+        {
+            using (clsTestProject test = new clsTestProject())
+            {
+                clsFrameCatalogueNode valvea = Candidate(test, "Valve A", "0x0A01", clsFrame.Profibus, false, node => new clsDtmFdt121(node));
+                Candidate(test, "Valve B", "0x0A02", clsFrame.Profibus, false, node => new clsDtmFdt121(node));
+                clsFrameProjectNode master = test.AddMaster(test.Master121, "M", Valve(clsFrame.Profibus));
+                test.AddDevice(master.Children[0], valvea, "V", "5");
+                test.CreateEngine();
+
+                test.Scan(null, enumScanMode.Verify);
+
+                Assert.Contains("Address 5 refused for YV-1", test.Frame.Log);
+                Assert.Equal(new[] { "V" }, master.Children[0].Children.Select(device => device.Tagname));
             }
         }
 

@@ -122,7 +122,7 @@ namespace Tests
         [InlineData(enumFault.RefusedRequest, enumIssueType.DTMConfiguration, "Scan request not accepted.", "Scan request not accepted.")]
         [InlineData(enumFault.EmptyResponse, enumIssueType.DTMConfiguration, "Invalid or empty scan response.", "Invalid or empty scan response.")]
         [InlineData(enumFault.ConnectFailed, enumIssueType.DTMConfiguration, "Online error", "Connection of F failed: hardware not plugged|Online error")]
-        [InlineData(enumFault.NotScannable, enumIssueType.ScanNotSupported, "", "Not supported communication dtm. Scan request not startet.")]
+        [InlineData(enumFault.NotScannable, enumIssueType.ScanNotSupported, "", "GetObjectPointer Invalid object type")]
         public void FaultOfAMasterEndsInItsIssue(enumFault fault, enumIssueType issuetype, string reason, string log)
         {
             using (clsTestProject test = new clsTestProject())

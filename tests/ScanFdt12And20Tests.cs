@@ -86,7 +86,7 @@ namespace Tests
         }
 
         [Theory]
-        [InlineData(enumFault.NoChannels, enumIssueType.ScanNotSupported, "", "GetObjectPointer Invalid object type")]
+        [InlineData(enumFault.NoChannels, enumIssueType.ScanNotSupported, "", "FDT 2.0 Dtm does not support IChannels")]
         [InlineData(enumFault.RenamedChannel, enumIssueType.ScanNotSupported, "", "Channel <Renamed> not found in IChannels.CommunicationChannel.")]
         [InlineData(enumFault.NoBus, enumIssueType.DTMConfiguration, "Scan request not accepted.", null)]
         [InlineData(enumFault.BusFault, enumIssueType.DTMConfiguration, "ScanRequest Exception: Bus fault on Channel1", "ScanRequest Exception: Bus fault on Channel1")]

@@ -1468,7 +1468,7 @@ private void ClearErrorLog()
                         {
                         if(m_IssueList.Count == 0 && m_IssueListSave != null)
                             {
-                            m_IssueList = m_IssueListSave;
+                            m_IssueList.AddRange(m_IssueListSave);
                             if(scanengine != null)
                                 scanengine.StartIssue(null);
                             }
@@ -1617,7 +1617,7 @@ private void ClearErrorLog()
                         }
                     else
                         {
-                        if(errormsg != "")
+                        if(errormsg == "")
                             errormsg = "GetObjectPointer Invalid object type";
                         // No scan action took ownership of the object pointer, so it is released
                         // here and dtmobject is cleared. The block below then records the node as

@@ -281,7 +281,7 @@ namespace PWBaseAddin.TopologyScan.Classes.Actions
                     m_Node.BeginRemoveObjectCallbackObserver(
                         clsGuid.GetGuid(false), this, null, null);
                     m_ErrorOccured = true;
-                    if (Exception != null)
+                    if (Exception == null)
                     {
                         SetException(new QuaneVelExceptionInternalError(
                             "Manufacturer Ident: IDtmHardwareIdentification.ScanHardwareRequest returned false!"));
@@ -494,14 +494,23 @@ namespace PWBaseAddin.TopologyScan.Classes.Actions
                 newstate == enumActionState.CancelAction)
             {
                 SetException(action.Exception);
+                m_Node = action.NewDevice;
                 action.StateChanged -=
                     new DelgateStateChangedEvent(
                     AddDeviceWithParameter_StateChanged);
                 action.Dispose();
-                // Adding failed, so no device exists and nothing needs disconnecting or removing;
-                // the action ends here.
-                SetState(cancel ?
-                    enumActionState.CancelAction : newstate);
+                // Adding can fail after the device was added (a refused address), so that device
+                // is removed and the action ends after the removal. Otherwise it ends here.
+                if (m_Node != null)
+                {
+                    m_ErrorOccured = true;
+                    RemoveDevice();
+                }
+                else
+                {
+                    SetState(cancel ?
+                        enumActionState.CancelAction : newstate);
+                }
             }
         }
 
