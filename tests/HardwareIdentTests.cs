@@ -85,7 +85,8 @@ namespace Tests
             NoIdentification,
             NotConnectable,
             NoTransformation,
-            Refused
+            Refused,
+            AddressBusFault
         }
 
         [Theory]
@@ -93,6 +94,7 @@ namespace Tests
         [InlineData(enumFault.NotConnectable, "Connection of YV-1 failed: no device answers at address <5>")]
         [InlineData(enumFault.NoTransformation, "No xsl transformation available.")]
         [InlineData(enumFault.Refused, "Manufacturer Ident: IDtmHardwareIdentification.ScanHardwareRequest returned false!")]
+        [InlineData(enumFault.AddressBusFault, "Bus fault on Channel1")]
         public void FailedIdentificationEndsInAPlaceholderWithItsIssue(enumFault fault, string log)
         {
             using (clsTestProject test = new clsTestProject())
@@ -106,13 +108,14 @@ namespace Tests
                 mastertype.SupportedProtocols[0] = protocol;
                 clsFrameProjectNode master = test.AddMaster(mastertype, "M", Valve(protocol));
                 test.CreateEngine();
-                // The device leaves the bus when the identification starts.
+                // The device leaves the bus, or the bus fails, when the identification starts.
                 test.Node("M").ScanProgress += (source, node, percent, text) =>
                 {
                     if (fault == enumFault.NotConnectable && text == "Hardware identification started")
                     {
                         ((clsFrameProjectNode)master.Children[0]).Bus.Clear();
                     }
+                    ((clsFrameProjectNode)master.Children[0]).BusFault |= fault == enumFault.AddressBusFault && text == "Hardware identification started";
                 };
 
                 test.Scan();

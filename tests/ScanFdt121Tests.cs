@@ -217,5 +217,25 @@ namespace Tests
                 Assert.Equal(name, test.Engine.NodeList[1].DeviceName);
             }
         }
+
+        /// <summary>A generic DTM is among the placeholder's matches unless generic DTMs are hidden.</summary>
+        [Theory]
+        [InlineData(enumUseGenericDtm.DoNotShow, 0)]
+        [InlineData(enumUseGenericDtm.Show, 1)]
+        public void GenericDtmIsOfferedUnlessHidden(enumUseGenericDtm usegeneric, int offered)
+        {
+            using (clsTestProject test = new clsTestProject())
+            {
+                test.Pressure.DeviceTypes[0] = clsTestProject.Identification(DeviceSupportLevel.genericSupport, "26", null);
+                test.Addin.UseGenericDTM = usegeneric;
+                test.AddMaster(test.Master121, "M", clsTestProject.BusDevice("5", "26", "0x0815", "PT-1"));
+                test.CreateEngine();
+
+                test.Scan();
+
+                clsIssueDeviceMatch issue = (clsIssueDeviceMatch)test.Engine.NodeList[1].IssueList.Single();
+                Assert.Equal(offered, issue.CatalogueMatchList.Count(match => match.CatalogueNode == test.Pressure));
+            }
+        }
     }
 }

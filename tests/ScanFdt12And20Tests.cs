@@ -77,6 +77,27 @@ namespace Tests
             }
         }
 
+        /// <summary>On the two network protocols a device is found by the last two fields of its pipe-separated address.</summary>
+        [Fact]
+        public void DeviceOfAPipeSeparatedAddressIsVerified()
+        {
+            using (clsTestProject test = new clsTestProject())
+            {
+                PWID.Classes.QuaneVelProtocol network = new PWID.Classes.QuaneVelProtocol("74D29D22-F752-40EF-A747-ACA72C791155", "Network");
+                clsFrameCatalogueNode mastertype = test.Master("FDT 2.0 master", node => new clsDtmFdt20(node), "Channel1");
+                mastertype.SupportedProtocols[0] = network;
+                clsFrameCatalogueNode type = Fdt20DeviceType(test, "Pressure 2.0", "0x2815", network);
+                clsFrameProjectNode master = test.AddMaster(mastertype, "M", new clsBusDevice("a|b|c|d", "26", "0x2815", network) { Tag = "PT-2" });
+                test.AddDevice(master.Children[0], type, "P", "c:d");
+                test.CreateEngine();
+
+                test.Scan(null, enumScanMode.Verify);
+
+                Assert.Equal(enumTopologyNodeScanState.Verified, test.Node("P").ScanState);
+                Assert.Equal(new[] { "P" }, master.Children[0].Children.Select(device => device.Tagname));
+            }
+        }
+
         public enum enumFault
         {
             NoChannels,

@@ -75,7 +75,7 @@ namespace FrameStandIn
         /// <summary>Devices plugged into this channel's field bus; null when no bus is attached.</summary>
         public List<clsBusDevice> Bus { get; set; }
 
-        /// <summary>A faulty bus: scans of this channel get no valid answer.</summary>
+        /// <summary>A faulty bus: scans of this channel get no valid answer and setting an address fails.</summary>
         public bool BusFault { get; set; }
 
         /// <summary>Whether the hardware of a device at the root of the project is present.</summary>
@@ -137,6 +137,10 @@ namespace FrameStandIn
         /// </summary>
         internal bool SetChildAddress(clsFrameProjectNode child, string address)
         {
+            if (BusFault)
+            {
+                throw new QuaneVelException("Bus fault on " + Caption);
+            }
             foreach (clsFrameProjectNode other in Children)
             {
                 if (other != child && other.Address == address)

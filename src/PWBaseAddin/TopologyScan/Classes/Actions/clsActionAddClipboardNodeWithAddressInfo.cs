@@ -191,13 +191,14 @@ namespace PWBaseAddin.TopologyScan.Classes.Actions
                                 flag = iQuaneVelProjectNode.EndSetChildAddress(asyncResult);
                                 if (!flag && base.Exception == null)
                                 {
-                                    SetException(new QuaneVelExceptionUserCancel("Error set device address: SetChildAddress returned false"));
+                                    SetException(new QuaneVelExceptionInternalError("Error set device address: SetChildAddress returned false"));
                                 }
                             }
                             catch (Exception exception)
                             {
                                 SetException(exception);
                                 SetState(enumActionState.Failed);
+                                return;
                             }
                         }
                     }
@@ -284,7 +285,7 @@ namespace PWBaseAddin.TopologyScan.Classes.Actions
                                 }
                             }
                         }
-                        iQuaneVelProjectNode2.BeginReleaseObjectPointer(clsGuid.GetGuid(false), null, null);
+                        iQuaneVelProjectNode2.BeginReleaseObjectPointer(guid, null, null);
                     }
                 }
                 // Fallback: the address is written into the device's own FDT parameters, into
@@ -341,7 +342,7 @@ namespace PWBaseAddin.TopologyScan.Classes.Actions
                             }
                         }
                     }
-                    m_NewProjectNode.BeginReleaseObjectPointer(clsGuid.GetGuid(false), null, null);
+                    m_NewProjectNode.BeginReleaseObjectPointer(guid2, null, null);
                 }
             }
             else

@@ -243,6 +243,10 @@ namespace PWBaseAddin.TopologyScan.Classes.Actions
                 {
                     bool done = false;
 
+                    // The raw address is kept so it can be put into the hardware-ident error
+                    // message, replacing %s.
+                    ready = id.Value;
+
                     if (m_ParentProjectNode != null)
                     {
                         // When the list carries a structured device address, it goes to the
@@ -288,26 +292,22 @@ namespace PWBaseAddin.TopologyScan.Classes.Actions
                                     {
                                         if (this.Exception == null)
                                         {
-                                            SetException(new QuaneVelExceptionUserCancel("Error set device address: SetChildAddress returned false"));
+                                            SetException(new QuaneVelExceptionInternalError("Error set device address: SetChildAddress returned false"));
                                         }
                                     }
                                 }
                                 catch (Exception e)
                                 {
+                                    // The exception ends the action in Error here, so the
+                                    // hardware-ident or issue branch below is not reached.
                                     SetException(e);
-                                    // The catch sets Error, but execution still reaches the
-                                    // hardware-ident or issue branch below. SetState can therefore
-                                    // be called a second time for the same failure.
                                     SetState(enumActionState.Error);
+                                    return;
                                 }
                             }
                         }
                         else
                         {
-                            // The raw address is kept so it can be put into the hardware-ident
-                            // error message, replacing %s.
-                            ready = id.Value;
-
                             IQuaneVelProjectNode gateway = null;
                             string gatewaycaption = "";
                             object parentObjekt = null;
@@ -433,7 +433,7 @@ namespace PWBaseAddin.TopologyScan.Classes.Actions
 
                             // The object pointer is released on every path through this branch,
                             // even when it was never obtained. The release result is not awaited.
-                            gateway.BeginReleaseObjectPointer(clsGuid.GetGuid(false), null, null);
+                            gateway.BeginReleaseObjectPointer(requestid, null, null);
                         }
                     }
 
@@ -511,7 +511,7 @@ namespace PWBaseAddin.TopologyScan.Classes.Actions
                             }
                         }
 
-                        m_NewProjectNode.BeginReleaseObjectPointer(clsGuid.GetGuid(false), null, null);
+                        m_NewProjectNode.BeginReleaseObjectPointer(requestid, null, null);
                     }
                 }
                 else

@@ -691,7 +691,7 @@ namespace PWBaseAddin.TopologyScan.Classes.Actions
             {
                 cancel = m_Cancel;
                 // This is the counterpart of the claim in CancelAction. If cancel already took
-                // m_Result, this callback skips EndHardwareScan and only disconnects.
+                // m_Result, this callback skips EndHardwareScan and leaves the disconnect to it.
                 if ((!cancel) && (m_Result != null))
                 {
                     m_Result = null;
@@ -726,9 +726,12 @@ namespace PWBaseAddin.TopologyScan.Classes.Actions
                             clsGuid.GetGuid(false), null, null);
                 m_FdtObject = null;
             }
-            // Disconnects on every path, including cancel, so the temporary device is always
-            // cleaned up.
-            DisconnectDevice();
+            // After a cancel, CancelAction has already started the disconnect; every other path
+            // disconnects here, so the temporary device is always cleaned up.
+            if (!cancel)
+            {
+                DisconnectDevice();
+            }
         }
 
         void IDtmScanEvents.OnScanHardwareResponse(string invokeId, string response)

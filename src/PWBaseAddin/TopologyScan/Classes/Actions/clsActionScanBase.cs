@@ -489,7 +489,7 @@ namespace PWBaseAddin.TopologyScan.Classes.Actions
                             // With generic DTMs hidden, only Ident and Specific support levels
                             // qualify. In the other modes, every level that shares a protocol
                             // qualifies.
-                            if (m_UseGenericDTM != Interfaces.enumUseGenericDtm.Show)
+                            if (m_UseGenericDTM != Interfaces.enumUseGenericDtm.DoNotShow)
                             {
                                 isapproved = true;
                             }
@@ -646,7 +646,7 @@ namespace PWBaseAddin.TopologyScan.Classes.Actions
 
                             if ((devnode.ScanState != enumTopologyNodeScanState.Verified) && (devnode.ProjectNode != null))
                             {
-                                if ((semidaddr == null) || (semidaddr.Value == devnode.DeviceAddress))
+                                if ((semidaddr == null) || IsSameAddress(devnode, semidaddr.Value))
                                 {
                                     foreach (clsCatalogueMatch fullmatch in hundretpercentList)
                                     {
@@ -956,10 +956,10 @@ namespace PWBaseAddin.TopologyScan.Classes.Actions
 
                                             if (releasenoteinfo != null)
                                             {
-                                                clsCatalogueMatch cmatch = null;
-
                                                 for (int l = 0; l < releasenoteinfo.Count; l++)
                                                 {
+                                                    clsCatalogueMatch cmatch = null;
+
                                                     try
                                                     {
                                                         cmatch = new clsCatalogueMatch(catalogueobj, m_ProtocolCol[k], null, releasenoteinfo[l]);
@@ -1223,7 +1223,7 @@ namespace PWBaseAddin.TopologyScan.Classes.Actions
                                     clsHelper.ShowMessage(m_Addin,
                                         Interfaces.enumLanguageId.MsgDeviceIdentDuringVerifyNotPossible1,
                                         Interfaces.enumLanguageId.MsgDeviceIdentDuringVerifyNotPossible2,
-                                        QuaneVelEnumMessageTypes.Error, new string[] { action.Exception.Message });
+                                        QuaneVelEnumMessageTypes.Error, new string[] { (action.Exception != null) ? action.Exception.Message : "" });
                                     isResponseSuccess = true;
                                 }
                             }

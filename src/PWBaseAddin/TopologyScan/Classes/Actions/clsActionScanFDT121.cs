@@ -612,11 +612,6 @@ namespace PWBaseAddin.TopologyScan.Classes.Actions
 						}
 					}
 				}
-
-				if (this.m_ScanProjectNode != null)
-				{
-					m_ScanProjectNode.BeginReleaseObjectPointer(clsGuid.GetGuid(false), null, null);
-				}
 			}
 			catch (Exception exc)
 			{

@@ -146,8 +146,9 @@ namespace PWBaseAddin.TopologyScan.Classes.Actions
                     // The channel is passed as async state, so both callbacks and CancelAction can
                     // find which channel to address.
                     m_ResultScan = communicationChannel.Scanning.BeginScanRequest(new ScanRequest(new Guid(m_ProtocolCol[m_CurrentProtocolIndex].Id), ScanMode.IdentifyByFrame), Scanning_ScanRequestProgressCallback, Scanning_ScanRequestCallback, communicationChannel);
+                    flag3 = m_ResultScan != null;
                 }
-                if (m_ResultScan == null)
+                if (!flag3)
                 {
                     m_TopologyNode.AddIssue(new clsIssueDTMConfiguration(m_TopologyNode, clsHelper.GetString(m_Addin, enumLanguageId.ScanStartFailed)));
                     flag3 = false;
@@ -156,9 +157,6 @@ namespace PWBaseAddin.TopologyScan.Classes.Actions
                     flag2 = true;
                 }
             }
-            // The object pointer is released once the request has been started. The channels are
-            // not needed again until the next protocol.
-            m_ScanProjectNode.BeginReleaseObjectPointer(clsGuid.GetGuid(false), null, null);
             if (!flag3)
             {
                 if (base.State != enumActionState.Failed && !flag2)
