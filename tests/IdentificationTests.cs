@@ -44,8 +44,18 @@ namespace Tests
             Assert.True(list.GetItem("ProfileId").IdValuesFlag);
 
             clsSemanticIdList again = Read(list.GetXml());
-            Assert.True(list.IsEqualList(again));
+            Assert.True(list.IsEqualDevice(again));
             Assert.Equal("^0x08", again.GetItem("IdTypeID").ValueMatch[0]);
+        }
+
+        [Fact]
+        public void NomatchPatternWithoutMatchPatternsIsShownAlone()
+        {
+            clsSemanticId id = Read(CIDENT).GetItem("IdTypeID");
+
+            id.SetValueRegExpr(null, "^0x09");
+
+            Assert.Equal("^0x09", id.DisplayValue);
         }
 
         [Fact]

@@ -101,6 +101,23 @@ namespace Tests
         }
 
         [Fact]
+        public void MarkingANodeOutsideTheListEnds()
+        {
+            using (clsTestProject test = new clsTestProject())
+            {
+                test.AddMaster(test.Master121, "M");
+                test.CreateEngine();
+                clsTopologyNode placeholder = null;
+                test.OnGui(() => placeholder = new clsTopologyNode(test.Addin, test.Engine, test.Node("M"), 2, null, null));
+
+                IAsyncResult result = placeholder.BeginSetNotScanned(false, enumScanMode.Scan, true, null, null);
+
+                Assert.True(result.AsyncWaitHandle.WaitOne(5000));
+                placeholder.EndSetNotScanned(result);
+            }
+        }
+
+        [Fact]
         public void EngineRunsOneActionAtATime()
         {
             using (clsTestProject test = new clsTestProject())

@@ -38,7 +38,7 @@ namespace Tests
                 Assert.True(test.Node("P1").InitialConnected);
                 Assert.False(test.Node("T1").InitialConnected);
                 Assert.Equal(new[] { test.Node("P1"), test.Node("T1") }, test.Engine.GetChildren(test.Node("M")));
-                Assert.Empty(test.Engine.GetChildren(null));
+                Assert.Equal(new[] { test.Node("M") }, test.Engine.GetChildren(null));
                 Assert.Same(test.Node("T1"), test.Engine.GetNode(test.Engine.GetNodePosition(test.Node("T1"))));
             }
         }
@@ -50,7 +50,7 @@ namespace Tests
             {
                 test.AddMaster(test.Master121, "M");
                 clsFrameProjectNode gateway = test.AddMaster(test.Master("Gateway", node => new clsDtmFdt121(node), "A", "B"), "G");
-                test.AddDevice(gateway.Children[1], test.Pressure, "P2", "3");
+                test.AddDevice(gateway.Children[0], test.Pressure, "P2", "3");
 
                 test.CreateEngine(gateway);
 
@@ -58,11 +58,25 @@ namespace Tests
                 {
                     "1 ProjectGateway Gateway G ",
                     "2 ProjectChannel Gateway A ",
-                    "2 ProjectChannel Gateway B ",
-                    "3 ProjectDevice Pressure P2 3"
+                    "3 ProjectDevice Pressure P2 3",
+                    "2 ProjectChannel Gateway B "
                 }, test.Engine.NodeList.Select(Describe));
                 Assert.Equal(new[] { test.Node("P2") }, test.Node("G").GetChildren(false));
                 Assert.Equal(new[] { test.Node("A"), test.Node("B") }, test.Node("G").GetChildren(true));
+                Assert.Equal(new[] { test.Node("A"), test.Node("B") }, test.Engine.GetChildren(test.Node("G")));
+            }
+        }
+
+        [Fact]
+        public void EngineWithoutALoadedProjectListsNothing()
+        {
+            using (clsTestProject test = new clsTestProject())
+            {
+                test.Frame.ProjectLoaded = false;
+
+                test.CreateEngine();
+
+                Assert.Empty(test.Engine.NodeList);
             }
         }
 

@@ -39,6 +39,7 @@ namespace FrameStandIn
             UpdateManagerCatalogue = new clsFrameCatalogue();
             Exceptions = new List<Exception>();
             MessageBoxAnswer = QuaneVelEnumMessageReturn.Yes;
+            ProjectLoaded = true;
 
             ManualResetEvent ready = new ManualResetEvent(false);
             Thread thread = new Thread(() =>
@@ -81,6 +82,9 @@ namespace FrameStandIn
 
         /// <summary>The device type the user picks in the exchange dialog; null cancels it.</summary>
         public IQuaneVelCatalogueNode ExchangeCatalogueNode { get; set; }
+
+        /// <summary>False while no project is loaded.</summary>
+        public bool ProjectLoaded { get; set; }
 
         /// <summary>Time in milliseconds that a bus scan or a hardware identification takes.</summary>
         public int ScanTime { get; set; }
@@ -262,7 +266,7 @@ namespace FrameStandIn
 
         public IQuaneVelProject Project
         {
-            get { return this; }
+            get { return ProjectLoaded ? this : null; }
         }
 
         public IQuaneVelErrorHandler ErrorHandler

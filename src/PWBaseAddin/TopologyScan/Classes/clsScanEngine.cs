@@ -65,7 +65,6 @@ namespace PWBaseAddin.TopologyScan.Classes
         m_DoSafeCopy = addinextension.DoSafeCopy;
       }
 
-      // The project loop below dereferences m_Project even when it is null.
       m_Project = addin.UIKernel.QuaneVelKernel.Project;
       if (m_Project != null)
       {
@@ -83,8 +82,8 @@ namespace PWBaseAddin.TopologyScan.Classes
 
       // Records the devices that are already online so the end-of-scan auto-disconnect leaves them
       // connected. A duplicate Id would throw from Hashtable.Add. With no rootnode, only devices
-      // without parents become roots.
-      for (int i = 0; i < m_Project.Collection.Count; i++)
+      // without parents become roots. Without a loaded project there is nothing to record.
+      for (int i = 0; m_Project != null && i < m_Project.Collection.Count; i++)
       {
         IQuaneVelProjectNode node = m_Project.Collection[i];
         if (node.NodeTyp == QuaneVelEnumProjectNodeTyp.Device)
@@ -875,7 +874,7 @@ namespace PWBaseAddin.TopologyScan.Classes
 
     /// <summary>
     /// The node is disposed after removal. It is also dropped from a running scan list; entries
-    /// before the current index shift it by one.
+    /// up to the current index shift it by one.
     /// </summary>
     public void RemoveNode(int index)
     {
@@ -891,6 +890,10 @@ namespace PWBaseAddin.TopologyScan.Classes
       {
         if (m_ScanList != null && m_ScanList.Contains(node))
         {
+          if (m_ScanList.IndexOf(node) <= m_ScanListCurrentIndex)
+          {
+            m_ScanListCurrentIndex--;
+          }
           m_ScanList.Remove(node);
         }
       }
@@ -914,6 +917,10 @@ namespace PWBaseAddin.TopologyScan.Classes
         {
           if (m_ScanList != null && m_ScanList.Contains(node))
           {
+            if (m_ScanList.IndexOf(node) <= m_ScanListCurrentIndex)
+            {
+              m_ScanListCurrentIndex--;
+            }
             m_ScanList.Remove(node);
           }
         }
@@ -924,15 +931,15 @@ namespace PWBaseAddin.TopologyScan.Classes
     }
 
     /// <summary>
-    /// Walks forward from the parent while TreeLevel equals the child level. For parent null this
-    /// collects level-0 entries, whereas the roots built by NodeAdd have level 1.
+    /// Walks forward from the parent through its subtree and collects the entries on the child
+    /// level. For parent null these are the roots, which NodeAdd builds on level 1.
     /// </summary>
     public ReadOnlyCollection<clsTopologyNode> GetChildren(clsTopologyNode parent)
     {
       List<clsTopologyNode> children = new List<clsTopologyNode>();
 
       int fromindex = 0;
-      int prjlvl = 0;
+      int prjlvl = 1;
       if (parent != null)
       {
         fromindex = GetNodePosition(parent) + 1;
@@ -941,11 +948,14 @@ namespace PWBaseAddin.TopologyScan.Classes
 
       for (int i = fromindex; i < m_NodeList.Count; i++)
       {
-        if (m_NodeList[i].TreeLevel != prjlvl)
+        if (m_NodeList[i].TreeLevel < prjlvl)
         {
           break;
         }
-        children.Add(m_NodeList[i]);
+        if (m_NodeList[i].TreeLevel == prjlvl)
+        {
+          children.Add(m_NodeList[i]);
+        }
       }
       return children.AsReadOnly();
     }

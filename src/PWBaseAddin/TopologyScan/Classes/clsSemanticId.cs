@@ -75,9 +75,9 @@ namespace PWBaseAddin.TopologyScan.Classes
                     displayvalue = m_Value;
                 else
                 {
-                    // Only reached when RegExprFlag is set; SetValueRegExpr can set it with a null
-                    // match list and a nomatch pattern, so a null list would throw here.
-                    foreach (string currentregexpr in m_ValueMatch)
+                    // SetValueRegExpr can set RegExprFlag with a null match list and a nomatch
+                    // pattern; the nomatch pattern is then shown alone.
+                    foreach (string currentregexpr in m_ValueMatch ?? new List<string>())
                     {
                         if (displayvalue != "")
                             displayvalue += " AND ";

@@ -206,6 +206,8 @@ namespace PWBaseAddin.TopologyScan.Classes
                     retsemanticiddescriptionlist.SetData(currentitem.SemanticId, currentitem.Value);
 
             }
+            retsemanticiddescriptionlist.m_DeviceAddress = m_DeviceAddress;
+            retsemanticiddescriptionlist.m_DeviceAddressProtocolId = m_DeviceAddressProtocolId;
             return retsemanticiddescriptionlist;
         }
         /// <summary>
@@ -380,17 +382,16 @@ namespace PWBaseAddin.TopologyScan.Classes
                     {
                         currentelement = doc.CreateElement("IdValue");
                         identvaluesELement.AppendChild(currentelement);
-                        // For IdValue elements protocolSpecificName holds SemanticName and
-                        // ident:name holds Name, the reverse of the top level layout where the
-                        // element name is the semantic name and protocolSpecificName the name.
+                        // For IdValue elements ident:name holds SemanticName, where the top level
+                        // uses the element name; protocolSpecificName holds Name in both layouts.
                         attrib = doc.CreateAttribute("ident", "protocolSpecificName", "x-schema:DTMIdentSchema.xml");
                         if (currentsemanticid.NotAppliccable)
                             attrib.Value = "not applicable";
                         else
-                            attrib.Value = currentsemanticid.SemanticName;
+                            attrib.Value = currentsemanticid.Name;
                         currentelement.Attributes.Append(attrib);
                         attrib = doc.CreateAttribute("ident", "name", "x-schema:DTMIdentSchema.xml");
-                        attrib.Value = currentsemanticid.Name;
+                        attrib.Value = currentsemanticid.SemanticName;
                         currentelement.Attributes.Append(attrib);
                         if (currentsemanticid.RegExprFlag)
                         {

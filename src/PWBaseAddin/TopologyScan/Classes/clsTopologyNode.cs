@@ -637,6 +637,8 @@ public class clsTopologyNode : clsPWBaseClass
                             aresult.SetAsCompleted(null, false);
                             }
                         }
+                    else
+                        aresult.SetAsCompleted(null, false);
                     }
                 else
                     aresult.SetAsCompleted(null, false);
@@ -868,6 +870,8 @@ private void ClearErrorLog()
         m_ScanEngine.BlockUpdateOnAddNode = true;
         if(!action.StartAction())
             {
+            action.StateChanged -= m_CBAddDeviceWithParameter_StateChanged_SetNewDevice;
+            action.Dispose();
             m_ScanEngine.BlockUpdateOnAddNode = false;
             lock(m_IssueList)
                 {

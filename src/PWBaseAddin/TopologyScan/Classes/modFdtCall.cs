@@ -288,8 +288,7 @@ namespace PWBaseAddin.TopologyScan.Classes
 
 
     /// <summary>
-    /// Returns "" on failure; a driver that returns null without throwing would make the trace line
-    /// below throw.
+    /// Returns "" on failure, also when the driver returns null without throwing.
     /// </summary>
     public static String GetParameters(IQuaneVelProjectNode node, IDtmParameter pars, string parameterpath)
     {
@@ -300,6 +299,10 @@ namespace PWBaseAddin.TopologyScan.Classes
       {
         strret = pars.GetParameters(parameterpath);
         m_LastError = "";
+        if (strret == null)
+        {
+          strret = "";
+        }
       }
       catch (Exception e)
       {
