@@ -115,7 +115,10 @@ namespace Tests
                     {
                         ((clsFrameProjectNode)master.Children[0]).Bus.Clear();
                     }
-                    ((clsFrameProjectNode)master.Children[0]).BusFault |= fault == enumFault.AddressBusFault && text == "Hardware identification started";
+                    if (fault == enumFault.AddressBusFault && text == "Hardware identification started")
+                    {
+                        ((clsFrameProjectNode)master.Children[0]).BusFault = true;
+                    }
                 };
 
                 test.Scan();

@@ -151,7 +151,6 @@ namespace PWBaseAddin.TopologyScan.Classes.Actions
                 if (!flag3)
                 {
                     m_TopologyNode.AddIssue(new clsIssueDTMConfiguration(m_TopologyNode, clsHelper.GetString(m_Addin, enumLanguageId.ScanStartFailed)));
-                    flag3 = false;
                     // Records that an issue was already logged for this failure, so the generic
                     // "scan not supported" issue is not added as well.
                     flag2 = true;
