@@ -84,11 +84,11 @@ namespace PWBaseAddin.TopologyScan.Classes.Actions
         /// </summary>
         protected override void DoStartAction()
         {
-            IQuaneVelUIKernel uIKernel = Addin.UIKernel;
-            if (uIKernel != null)
+            IQuaneVelUIKernel uikernel = Addin.UIKernel;
+            if (uikernel != null)
             {
-                uIKernel.ShowWindowValidEvent += UI_ShowWindowValidEvent;
-                uIKernel.ShowModalWindowValidEvent += UI_ShowWindowValidEvent;
+                uikernel.ShowWindowValidEvent += UI_ShowWindowValidEvent;
+                uikernel.ShowModalWindowValidEvent += UI_ShowWindowValidEvent;
                 m_UIEventsSet = true;
             }
             m_State = enumAddState.Add;
@@ -113,11 +113,11 @@ namespace PWBaseAddin.TopologyScan.Classes.Actions
                 m_UIEventsSet = false;
                 if (Addin != null)
                 {
-                    IQuaneVelUIKernel uIKernel = Addin.UIKernel;
-                    if (uIKernel != null)
+                    IQuaneVelUIKernel uikernel = Addin.UIKernel;
+                    if (uikernel != null)
                     {
-                        uIKernel.ShowWindowValidEvent -= UI_ShowWindowValidEvent;
-                        uIKernel.ShowModalWindowValidEvent -= UI_ShowWindowValidEvent;
+                        uikernel.ShowWindowValidEvent -= UI_ShowWindowValidEvent;
+                        uikernel.ShowModalWindowValidEvent -= UI_ShowWindowValidEvent;
                     }
                 }
             }
@@ -129,9 +129,9 @@ namespace PWBaseAddin.TopologyScan.Classes.Actions
             {
                 case enumAddState.Add:
                     {
-                        clsBaseAction clsBaseAction = new clsActionAddDevice(Addin, m_ParentProjectNode, m_ClipboardNode, m_AddDeviceVerbose);
-                        clsBaseAction.StateChanged += AddDevice_StateChanged;
-                        clsBaseAction.StartAction();
+                        clsBaseAction action = new clsActionAddDevice(Addin, m_ParentProjectNode, m_ClipboardNode, m_AddDeviceVerbose);
+                        action.StateChanged += AddDevice_StateChanged;
+                        action.StartAction();
                         break;
                     }
                 case enumAddState.SetData:
@@ -147,49 +147,48 @@ namespace PWBaseAddin.TopologyScan.Classes.Actions
         /// </summary>
         private void StateMachine_SetData()
         {
-            clsSemanticId clsSemanticId = null;
-            bool flag = false;
+            clsSemanticId id = null;
+            bool success = false;
             if (m_SemanticIdList != null)
             {
-                clsSemanticId = m_SemanticIdList.GetItem(enumSemanticId.IdAddress);
+                id = m_SemanticIdList.GetItem(enumSemanticId.IdAddress);
             }
-            if (clsSemanticId != null && clsSemanticId.Value != "")
+            if (id != null && id.Value != "")
             {
-                bool flag2 = false;
+                bool done = false;
                 if (m_ParentProjectNode != null)
                 {
                     if (m_SemanticIdList.DeviceAddress != null)
                     {
-                        IQuaneVelProjectNode iQuaneVelProjectNode = null;
+                        IQuaneVelProjectNode gateway = null;
                         // For a channel node, the address is set through its owning device. For a
                         // device node, the node itself is the parent and its first child is the
                         // channel.
                         if (m_ParentProjectNode.NodeTyp == PWID.Enumerations.QuaneVelEnumProjectNodeTyp.pacChannel)
                         {
-                            _ = m_ParentProjectNode.Caption;
-                            iQuaneVelProjectNode = m_ParentProjectNode.Parents[0];
+                            gateway = m_ParentProjectNode.Parents[0];
                         }
                         else
                         {
                             _ = m_ParentProjectNode.Children[0].Caption;
-                            iQuaneVelProjectNode = m_ParentProjectNode;
+                            gateway = m_ParentProjectNode;
                         }
-                        Fdt.FdtList<Fdt.Communication.DeviceAddressInfo> fdtList = new Fdt.FdtList<Fdt.Communication.DeviceAddressInfo>();
-                        Fdt.Communication.DeviceAddressInfo item = new Fdt.Communication.DeviceAddressInfo(new Guid(m_NewProjectNode.Id))
+                        Fdt.FdtList<Fdt.Communication.DeviceAddressInfo> addresslist = new Fdt.FdtList<Fdt.Communication.DeviceAddressInfo>();
+                        Fdt.Communication.DeviceAddressInfo info = new Fdt.Communication.DeviceAddressInfo(new Guid(m_NewProjectNode.Id))
                         {
                             Address = m_SemanticIdList.DeviceAddress,
                             ProtocolId = m_SemanticIdList.DeviceAddressProtocolId
                         };
-                        fdtList.Add(item);
+                        addresslist.Add(info);
                         // The parent's completion is awaited synchronously through
                         // EndSetChildAddress.
-                        IAsyncResult asyncResult = iQuaneVelProjectNode.BeginSetChildAddress(m_NewProjectNode.Id, fdtList, null, null);
-                        if (asyncResult != null)
+                        IAsyncResult asynch = gateway.BeginSetChildAddress(m_NewProjectNode.Id, addresslist, null, null);
+                        if (asynch != null)
                         {
                             try
                             {
-                                flag = iQuaneVelProjectNode.EndSetChildAddress(asyncResult);
-                                if (!flag && base.Exception == null)
+                                success = gateway.EndSetChildAddress(asynch);
+                                if (!success && base.Exception == null)
                                 {
                                     SetException(new QuaneVelExceptionInternalError("Error set device address: SetChildAddress returned false"));
                                 }
@@ -204,154 +203,153 @@ namespace PWBaseAddin.TopologyScan.Classes.Actions
                     }
                     else
                     {
-                        _ = clsSemanticId.Value;
-                        IQuaneVelProjectNode iQuaneVelProjectNode2 = null;
+                        IQuaneVelProjectNode gateway = null;
                         string parentLcn = "";
-                        object obj = null;
+                        object parentobject = null;
                         if (m_ParentProjectNode.NodeTyp == PWID.Enumerations.QuaneVelEnumProjectNodeTyp.pacChannel)
                         {
                             parentLcn = m_ParentProjectNode.Caption;
-                            iQuaneVelProjectNode2 = m_ParentProjectNode.Parents[0];
+                            gateway = m_ParentProjectNode.Parents[0];
                         }
                         else
                         {
                             parentLcn = m_ParentProjectNode.Children[0].Caption;
-                            iQuaneVelProjectNode2 = m_ParentProjectNode;
+                            gateway = m_ParentProjectNode;
                         }
-                        string guid = clsGuid.GetGuid(false);
-                        IAsyncResult asyncResult2 = iQuaneVelProjectNode2.BeginGetObjectPointer(guid, null, null);
-                        if (asyncResult2 != null)
+                        string requestid = clsGuid.GetGuid(false);
+                        IAsyncResult asynch = gateway.BeginGetObjectPointer(requestid, null, null);
+                        if (asynch != null)
                         {
-                            obj = iQuaneVelProjectNode2.EndGetObjectPointer(asyncResult2);
+                            parentobject = gateway.EndGetObjectPointer(asynch);
                         }
-                        if (obj != null && obj is IDtmChannel dtmChannel)
+                        if (parentobject != null && parentobject is IDtmChannel dtmChannel)
                         {
                             IFdtChannelCollection channels = modFdtCall.GetChannels(m_ParentProjectNode, dtmChannel);
                             if (channels != null)
                             {
-                                IFdtChannelSubTopology2 iFdtChannelSubTopology = null;
-                                string text = "";
-                                string tmp = "";
+                                IFdtChannelSubTopology2 subtopology2 = null;
+                                string part = "";
+                                string rest = "";
                                 // FDT 1.x channel collections are indexed from 1, so the loop runs
                                 // from 1 to Count inclusive.
                                 for (int i = 1; i <= channels.Count; i++)
                                 {
-                                    IFdtChannel iFdtChannel = modFdtCall.get_Item(m_ParentProjectNode, channels, i);
-                                    if (iFdtChannel == null)
+                                    IFdtChannel childchannel = modFdtCall.get_Item(m_ParentProjectNode, channels, i);
+                                    if (childchannel == null)
                                     {
                                         continue;
                                     }
-                                    text = modFdtCall.GetChannelPath(m_ParentProjectNode, iFdtChannel);
+                                    part = modFdtCall.GetChannelPath(m_ParentProjectNode, childchannel);
                                     // The path is cut after its first segment, which is compared
                                     // with the caption of the parent channel.
-                                    clsStringUtil.NextString(ref text, "/", ref tmp, toLwr: true);
-                                    if (text == parentLcn)
+                                    clsStringUtil.NextString(ref part, "/", ref rest, toLwr: true);
+                                    if (part == parentLcn)
                                     {
-                                        iFdtChannelSubTopology = iFdtChannel as IFdtChannelSubTopology2;
+                                        subtopology2 = childchannel as IFdtChannelSubTopology2;
                                         break;
                                     }
                                 }
-                                if (iFdtChannelSubTopology != null)
+                                if (subtopology2 != null)
                                 {
-                                    string text2 = "";
+                                    string devicelist = "";
                                     // Once a sub-topology channel is found, the parameter fallback
                                     // is skipped even if the address reply fails.
-                                    flag2 = true;
+                                    done = true;
                                     // The bus address is HTML-encoded because it is placed inside
                                     // an XML attribute value.
-                                    text2 = "<?xml version=\"1.0\" encoding=\"UTF-8\"?>\n<FDT xmlns=\"x-schema:DTMDeviceListSchema.xml\" xmlns:fdt=\"x-schema:FDTDataTypesSchema.xml\">\n<DeviceList>\n<Device fdt:systemTag=\"" + m_NewProjectNode.Id + "\">\n<BusAddressList>\n<BusAddress fdt:busAddress=\"" + System.Web.HttpUtility.HtmlEncode(clsSemanticId.Value) + "\"/>\n</BusAddressList>\n</Device>\n</DeviceList>\n</FDT>\n";
-                                    text2 = modFdtCall.SetChildrenAddresses(m_ParentProjectNode, iFdtChannelSubTopology, text2);
-                                    if (text2 != "")
+                                    devicelist = "<?xml version=\"1.0\" encoding=\"UTF-8\"?>\n<FDT xmlns=\"x-schema:DTMDeviceListSchema.xml\" xmlns:fdt=\"x-schema:FDTDataTypesSchema.xml\">\n<DeviceList>\n<Device fdt:systemTag=\"" + m_NewProjectNode.Id + "\">\n<BusAddressList>\n<BusAddress fdt:busAddress=\"" + System.Web.HttpUtility.HtmlEncode(id.Value) + "\"/>\n</BusAddressList>\n</Device>\n</DeviceList>\n</FDT>\n";
+                                    devicelist = modFdtCall.SetChildrenAddresses(m_ParentProjectNode, subtopology2, devicelist);
+                                    if (devicelist != "")
                                     {
                                         PWUtil5.clsXml xml = new PWUtil5.clsXml("devList", "x-schema:DTMDeviceListSchema.xml");
-                                        xml.XmlStream = text2;
-                                        XmlElement xmlElement = xml.GetFirstElement("devList:FDT/devList:DeviceList", null);
-                                        if (xmlElement != null)
+                                        xml.XmlStream = devicelist;
+                                        XmlElement device = xml.GetFirstElement("devList:FDT/devList:DeviceList", null);
+                                        if (device != null)
                                         {
                                             // An errorInfo attribute on the DeviceList decides the
                                             // result. Without it, the first Device decides, and a
                                             // missing errorInfo there counts as success.
-                                            if (xmlElement.HasAttribute("errorInfo"))
+                                            if (device.HasAttribute("errorInfo"))
                                             {
-                                                flag = xmlElement.Attributes["errorInfo"].Value == "ok";
+                                                success = device.Attributes["errorInfo"].Value == "ok";
                                             }
                                             else
                                             {
-                                                xmlElement = xml.GetFirstElement("devList:FDT/devList:DeviceList/devList:Device", null);
-                                                flag = ((!xmlElement.HasAttribute("errorInfo")) ? true : (xmlElement.Attributes["errorInfo"].Value == "ok"));
+                                                device = xml.GetFirstElement("devList:FDT/devList:DeviceList/devList:Device", null);
+                                                success = !device.HasAttribute("errorInfo") || device.Attributes["errorInfo"].Value == "ok";
                                             }
                                         }
                                     }
                                 }
                             }
                         }
-                        iQuaneVelProjectNode2.BeginReleaseObjectPointer(guid, null, null);
+                        gateway.BeginReleaseObjectPointer(requestid, null, null);
                     }
                 }
                 // Fallback: the address is written into the device's own FDT parameters, into
                 // MasterSlaveBus/busAddress if that exists, otherwise into
                 // SlaveAddress/slaveAddress.
-                if (!flag2)
+                if (!done)
                 {
-                    string guid2 = clsGuid.GetGuid(false);
-                    IAsyncResult asyncResult3 = m_NewProjectNode.BeginGetObjectPointer(guid2, null, null);
-                    object obj2 = null;
-                    if (asyncResult3 != null)
+                    string requestid = clsGuid.GetGuid(false);
+                    IAsyncResult asynch = m_NewProjectNode.BeginGetObjectPointer(requestid, null, null);
+                    object devobj = null;
+                    if (asynch != null)
                     {
-                        obj2 = m_NewProjectNode.EndGetObjectPointer(asyncResult3);
+                        devobj = m_NewProjectNode.EndGetObjectPointer(asynch);
                     }
-                    if (obj2 != null && obj2 is IDtmParameter dtmParameter)
+                    if (devobj != null && devobj is IDtmParameter dtmParameter)
                     {
                         string parameters = modFdtCall.GetParameters(m_NewProjectNode, dtmParameter, "FDT");
                         if (parameters != "")
                         {
-                            clsXml obj3 = new clsXml();
-                            obj3.XmlStream = parameters;
-                            XmlElement xmlElement2 = obj3.GetFirstElement("x:FDT/x:DtmDevice/x:BusInformation/x:MasterSlaveBus", null);
-                            if (xmlElement2 != null)
+                            clsXml xml = new clsXml();
+                            xml.XmlStream = parameters;
+                            XmlElement address = xml.GetFirstElement("x:FDT/x:DtmDevice/x:BusInformation/x:MasterSlaveBus", null);
+                            if (address != null)
                             {
-                                if (xmlElement2.HasAttribute("busAddress"))
+                                if (address.HasAttribute("busAddress"))
                                 {
-                                    xmlElement2.Attributes["busAddress"].Value = clsSemanticId.Value;
+                                    address.Attributes["busAddress"].Value = id.Value;
                                 }
                                 else
                                 {
-                                    xmlElement2 = null;
+                                    address = null;
                                 }
                             }
-                            if (xmlElement2 == null)
+                            if (address == null)
                             {
-                                xmlElement2 = obj3.GetFirstElement("x:FDT/x:DtmDevice/x:BusInformation/x:SlaveAddress", null);
-                                if (xmlElement2 != null)
+                                address = xml.GetFirstElement("x:FDT/x:DtmDevice/x:BusInformation/x:SlaveAddress", null);
+                                if (address != null)
                                 {
-                                    if (xmlElement2.HasAttribute("slaveAddress"))
+                                    if (address.HasAttribute("slaveAddress"))
                                     {
-                                        xmlElement2.Attributes["slaveAddress"].Value = clsSemanticId.Value;
+                                        address.Attributes["slaveAddress"].Value = id.Value;
                                     }
                                     else
                                     {
-                                        xmlElement2 = null;
+                                        address = null;
                                     }
                                 }
                             }
                             // Parameters are written back only when one of the two address
                             // attributes was found and changed.
-                            if (xmlElement2 != null)
+                            if (address != null)
                             {
-                                flag = modFdtCall.SetParameters(m_NewProjectNode, dtmParameter, "FDT", ((XmlNode)obj3).OuterXml);
+                                success = modFdtCall.SetParameters(m_NewProjectNode, dtmParameter, "FDT", xml.OuterXml);
                             }
                         }
                     }
-                    m_NewProjectNode.BeginReleaseObjectPointer(guid2, null, null);
+                    m_NewProjectNode.BeginReleaseObjectPointer(requestid, null, null);
                 }
             }
             else
             {
-                flag = true;
+                success = true;
             }
             // A failed address write does not fail the action. The action ends as Done, and the
             // failure is exposed as NewNodeIssue when a topology node is known.
-            if (!flag)
+            if (!success)
             {
                 if (m_Node != null)
                 {
@@ -367,30 +365,30 @@ namespace PWBaseAddin.TopologyScan.Classes.Actions
 
         private void AddDevice_StateChanged(object sender, enumActionState newstate)
         {
-            clsActionAddDevice clsActionAddDevice = sender as clsActionAddDevice;
+            clsActionAddDevice action = sender as clsActionAddDevice;
             switch (newstate)
             {
                 case enumActionState.Done:
                     // The child action is unsubscribed and disposed in both outcomes, so its
                     // handler cannot fire again.
-                    m_NewProjectNode = clsActionAddDevice.NewDevice;
-                    clsActionAddDevice.StateChanged -= AddDevice_StateChanged;
-                    clsActionAddDevice.Dispose();
+                    m_NewProjectNode = action.NewDevice;
+                    action.StateChanged -= AddDevice_StateChanged;
+                    action.Dispose();
                     m_State = enumAddState.SetData;
                     StateMachine();
                     break;
                 case enumActionState.Cancelled:
                 case enumActionState.Failed:
-                    if (clsActionAddDevice.Exception == null)
+                    if (action.Exception == null)
                     {
                         SetException(new QuaneVelExceptionInternalError("Error adding device"));
                     }
                     else
                     {
-                        SetException(clsActionAddDevice.Exception);
+                        SetException(action.Exception);
                     }
-                    clsActionAddDevice.StateChanged -= AddDevice_StateChanged;
-                    clsActionAddDevice.Dispose();
+                    action.StateChanged -= AddDevice_StateChanged;
+                    action.Dispose();
                     SetState(enumActionState.Failed);
                     break;
             }
