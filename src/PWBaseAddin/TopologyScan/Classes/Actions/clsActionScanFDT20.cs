@@ -121,51 +121,51 @@ namespace PWBaseAddin.TopologyScan.Classes.Actions
         /// </summary>
         protected override void StateMachine_Scan()
         {
-            bool flag2 = false;
-            string text = "";
-            ICommunicationChannel communicationChannel = null;
-            bool flag3 = false;
-            foreach (KeyValuePair<string, ICommunicationChannel> communicationChannel2 in m_Channels.CommunicationChannels)
+            bool issueadded = false;
+            string errortext = "";
+            ICommunicationChannel channel = null;
+            bool started = false;
+            foreach (KeyValuePair<string, ICommunicationChannel> entry in m_Channels.CommunicationChannels)
             {
-                if (!(m_ChannelName == "") && !(m_ChannelName == communicationChannel2.Key))
+                if (m_ChannelName != "" && m_ChannelName != entry.Key)
                 {
                     continue;
                 }
-                flag3 = true;
-                communicationChannel = communicationChannel2.Value;
+                started = true;
+                channel = entry.Value;
                 break;
             }
-            if (!flag3)
+            if (!started)
             {
-                text = "Channel <" + m_ChannelName + "> not found in IChannels.CommunicationChannel.";
+                errortext = "Channel <" + m_ChannelName + "> not found in IChannels.CommunicationChannel.";
             }
-            if (flag3)
+            if (started)
             {
                 lock (this)
                 {
                     // The channel is passed as async state, so both callbacks and CancelAction can
                     // find which channel to address.
-                    m_ResultScan = communicationChannel.Scanning.BeginScanRequest(new ScanRequest(new Guid(m_ProtocolCol[m_CurrentProtocolIndex].Id), ScanMode.IdentifyByFrame), Scanning_ScanRequestProgressCallback, Scanning_ScanRequestCallback, communicationChannel);
-                    flag3 = m_ResultScan != null;
+                    m_ResultScan = channel.Scanning.BeginScanRequest(new ScanRequest(new Guid(m_ProtocolCol[m_CurrentProtocolIndex].Id), ScanMode.IdentifyByFrame), Scanning_ScanRequestProgressCallback, Scanning_ScanRequestCallback, channel);
+                    started = m_ResultScan != null;
                 }
-                if (!flag3)
+                if (!started)
                 {
                     m_TopologyNode.AddIssue(new clsIssueDTMConfiguration(m_TopologyNode, clsHelper.GetString(m_Addin, enumLanguageId.ScanStartFailed)));
                     // Records that an issue was already logged for this failure, so the generic
                     // "scan not supported" issue is not added as well.
-                    flag2 = true;
+                    issueadded = true;
                 }
             }
-            if (!flag3)
+            if (!started)
             {
-                if (base.State != enumActionState.Failed && !flag2)
+                if (base.State != enumActionState.Failed && !issueadded)
                 {
                     m_TopologyNode.AddIssue(new clsIssueScanNotSupported(m_TopologyNode));
-                    if (text == "")
+                    if (errortext == "")
                     {
-                        text = clsHelper.GetString(m_Addin, enumLanguageId.ScanStartNotSupportedDeviceType);
+                        errortext = clsHelper.GetString(m_Addin, enumLanguageId.ScanStartNotSupportedDeviceType);
                     }
-                    m_TopologyNode.AddErrorLogEntry(enumErrorLogClass.ScanError, text);
+                    m_TopologyNode.AddErrorLogEntry(enumErrorLogClass.ScanError, errortext);
                 }
                 // A failed protocol still moves on while more protocols remain. On the last
                 // protocol, the action fails only if no earlier protocol started successfully.
@@ -214,46 +214,46 @@ namespace PWBaseAddin.TopologyScan.Classes.Actions
             }
             try
             {
-                FdtList<DeviceScanInfo> fdtList = communicationChannel.Scanning.EndScanRequest(result);
-                if (fdtList != null)
+                FdtList<DeviceScanInfo> devices = communicationChannel.Scanning.EndScanRequest(result);
+                if (devices != null)
                 {
                     m_ScanResponseSuccess = true;
-                    foreach (DeviceScanInfo item in fdtList)
+                    foreach (DeviceScanInfo device in devices)
                     {
                         // A new list is built for each device, so each entry carries the protocol
                         // it was found under.
-                        clsSemanticIdList clsSemanticIdList = new clsSemanticIdList(m_ProtocolCol[m_CurrentProtocolIndex]);
-                        clsSemanticId item2 = clsSemanticIdList.GetItem(enumSemanticId.IdAddress);
-                        bool flag = true;
-                        clsSemanticIdList.SetData(enumSemanticId.Protocol, m_ProtocolCol[m_CurrentProtocolIndex].Name);
-                        clsSemanticIdList.FillByScanIdentification(item);
+                        clsSemanticIdList idlist = new clsSemanticIdList(m_ProtocolCol[m_CurrentProtocolIndex]);
+                        clsSemanticId address = idlist.GetItem(enumSemanticId.IdAddress);
+                        bool isnew = true;
+                        idlist.SetData(enumSemanticId.Protocol, m_ProtocolCol[m_CurrentProtocolIndex].Name);
+                        idlist.FillByScanIdentification(device);
                         foreach (clsSemanticIdList scanList in m_ScanList)
                         {
-                            clsSemanticId item3 = scanList.GetItem(enumSemanticId.IdAddress);
-                            bool flag2 = false;
+                            clsSemanticId scanaddress = scanList.GetItem(enumSemanticId.IdAddress);
+                            bool sameaddress = false;
                             // Entries match only if both have no address, or both have the same
                             // address value. Identity is then checked with IsEqualDevice.
-                            if (item3 == null && item2 == null)
+                            if (scanaddress == null && address == null)
                             {
-                                flag2 = true;
+                                sameaddress = true;
                             }
-                            else if (item3 != null && item2 != null)
+                            else if (scanaddress != null && address != null)
                             {
-                                flag2 = item2.Value == item3.Value;
+                                sameaddress = address.Value == scanaddress.Value;
                             }
-                            if (flag2 && scanList.IsEqualDevice(clsSemanticIdList, false))
+                            if (sameaddress && scanList.IsEqualDevice(idlist, false))
                             {
                                 // A duplicate is not added again; instead the current protocol is
                                 // recorded on the existing entry.
                                 scanList.SetData(enumSemanticId.Protocol, m_ProtocolCol[m_CurrentProtocolIndex].Name);
                                 scanList.AddProtocol(m_ProtocolCol[m_CurrentProtocolIndex]);
-                                flag = false;
+                                isnew = false;
                                 break;
                             }
                         }
-                        if (flag)
+                        if (isnew)
                         {
-                            m_ScanList.Add(clsSemanticIdList);
+                            m_ScanList.Add(idlist);
                         }
                     }
                 }
