@@ -99,37 +99,37 @@ namespace PWBaseAddin.TopologyScan.Classes.Actions
 
         private void StateMachine_Delete()
         {
-            clsBaseAction clsBaseAction = new clsActionRemoveDevices(Addin, new string[1]
+            clsBaseAction action = new clsActionRemoveDevices(Addin, new string[1]
             {
                 m_Node.ProjectNode.Id
             });
-            clsBaseAction.StateChanged += RemoveDevices_StateChanged;
-            clsBaseAction.StartAction();
+            action.StateChanged += RemoveDevices_StateChanged;
+            action.StartAction();
         }
 
         private void RemoveDevices_StateChanged(object sender, enumActionState newstate)
         {
-            clsActionRemoveDevices clsActionRemoveDevices = sender as clsActionRemoveDevices;
+            clsActionRemoveDevices action = sender as clsActionRemoveDevices;
             switch (newstate)
             {
                 case enumActionState.Done:
-                    clsActionRemoveDevices.StateChanged -= RemoveDevices_StateChanged;
-                    clsActionRemoveDevices.Dispose();
+                    action.StateChanged -= RemoveDevices_StateChanged;
+                    action.Dispose();
                     m_State = enumState.Add;
                     StateMachine();
                     break;
                 case enumActionState.Cancelled:
                 case enumActionState.Failed:
-                    if (clsActionRemoveDevices.Exception == null)
+                    if (action.Exception == null)
                     {
                         SetException(new QuaneVelExceptionInternalError("Error removing device"));
                     }
                     else
                     {
-                        SetException(clsActionRemoveDevices.Exception);
+                        SetException(action.Exception);
                     }
-                    clsActionRemoveDevices.StateChanged -= RemoveDevices_StateChanged;
-                    clsActionRemoveDevices.Dispose();
+                    action.StateChanged -= RemoveDevices_StateChanged;
+                    action.Dispose();
                     SetState(enumActionState.Failed);
                     break;
             }
@@ -142,37 +142,37 @@ namespace PWBaseAddin.TopologyScan.Classes.Actions
             {
                 parentNode = m_ParentNode.ProjectNode;
             }
-            clsActionAddDeviceWithParameter clsActionAddDeviceWithParameter = new clsActionAddDeviceWithParameter(Addin, m_Node, parentNode, m_CatalogueMatch.CatalogueNode, m_IdList, hardwareident: false);
-            clsActionAddDeviceWithParameter.StateChanged += AddDeviceWithParameter_StateChanged;
-            clsActionAddDeviceWithParameter.StartAction();
+            clsActionAddDeviceWithParameter action = new clsActionAddDeviceWithParameter(Addin, m_Node, parentNode, m_CatalogueMatch.CatalogueNode, m_IdList, hardwareident: false);
+            action.StateChanged += AddDeviceWithParameter_StateChanged;
+            action.StartAction();
         }
 
         private void AddDeviceWithParameter_StateChanged(object sender, enumActionState newstate)
         {
-            clsActionAddDeviceWithParameter clsActionAddDeviceWithParameter = sender as clsActionAddDeviceWithParameter;
+            clsActionAddDeviceWithParameter action = sender as clsActionAddDeviceWithParameter;
             switch (newstate)
             {
                 case enumActionState.Done:
                     // The new project device is bound to the existing topology node instead of
                     // creating a new node.
-                    m_Node.SetProjectNodeInfo(clsActionAddDeviceWithParameter.NewDevice, addchannelflag: false);
-                    clsActionAddDeviceWithParameter.StateChanged -= AddDeviceWithParameter_StateChanged;
-                    clsActionAddDeviceWithParameter.Dispose();
+                    m_Node.SetProjectNodeInfo(action.NewDevice, addchannelflag: false);
+                    action.StateChanged -= AddDeviceWithParameter_StateChanged;
+                    action.Dispose();
                     m_State = enumState.Done;
                     SetState(enumActionState.Done);
                     break;
                 case enumActionState.Cancelled:
                 case enumActionState.Failed:
-                    if (clsActionAddDeviceWithParameter.Exception == null)
+                    if (action.Exception == null)
                     {
                         SetException(new QuaneVelExceptionInternalError("Error add device"));
                     }
                     else
                     {
-                        SetException(clsActionAddDeviceWithParameter.Exception);
+                        SetException(action.Exception);
                     }
-                    clsActionAddDeviceWithParameter.StateChanged -= AddDeviceWithParameter_StateChanged;
-                    clsActionAddDeviceWithParameter.Dispose();
+                    action.StateChanged -= AddDeviceWithParameter_StateChanged;
+                    action.Dispose();
                     SetState(enumActionState.Failed);
                     break;
             }
