@@ -1026,26 +1026,26 @@ private void ClearErrorLog()
             {
             ContextMenu conmenu = new ContextMenu();
             MenuItem subm;
-            bool flag = false;
-            bool flag1 = false;
+            bool enabled = false;
+            bool transferenabled = false;
 
         subm = new MenuItem(
             clsHelper.GetString(m_Addin, enumLanguageId.MenuMarkAsNotScanned));
         // Mark as not scanned is disabled for NotScanned nodes and for nodes without a project
         // node. For a Scanned node, it is also disabled when the node is a plain device or a
         // placeholder.
-        flag = m_ScanState != enumTopologyNodeScanState.NotScanned && m_ProjectNode != null;
-        if(flag && m_ScanState == enumTopologyNodeScanState.Scanned)
-            flag = (m_NodeType != enumTopologyNodeType.ProjectDevice && m_NodeType != enumTopologyNodeType.ScanPlaceholder);
-        subm.Enabled = flag;
+        enabled = m_ScanState != enumTopologyNodeScanState.NotScanned && m_ProjectNode != null;
+        if(enabled && m_ScanState == enumTopologyNodeScanState.Scanned)
+            enabled = (m_NodeType != enumTopologyNodeType.ProjectDevice && m_NodeType != enumTopologyNodeType.ScanPlaceholder);
+        subm.Enabled = enabled;
         subm.Click += NotScanned_Click;
         conmenu.MenuItems.Add(subm);
 
         // Scan channel item
-        flag = m_NodeType == enumTopologyNodeType.ProjectChannel;
-        if(!flag && m_ProjectNode != null)
-            flag = m_ProjectNode.Children.Count == 1;
-        if(flag)
+        enabled = m_NodeType == enumTopologyNodeType.ProjectChannel;
+        if(!enabled && m_ProjectNode != null)
+            enabled = m_ProjectNode.Children.Count == 1;
+        if(enabled)
             {
             subm = new MenuItem(clsHelper.GetString(m_Addin, enumLanguageId.MenuScanChannel));
             subm.Enabled = (m_ScanState == enumTopologyNodeScanState.NotScanned);
@@ -1055,19 +1055,19 @@ private void ClearErrorLog()
         else
             if(m_ProjectNode != null && m_ProjectNode.Children.Count > 1)
                 {
-                flag = false;
+                enabled = false;
                 for(int n = 0; n < m_ProjectNode.Children.Count; n++)
                     {
                     clsTopologyNode node = m_ScanEngine.GetNode(m_ProjectNode.Children[n]);
                     if(node != null)
                         {
-                        flag = node.ScanState == enumTopologyNodeScanState.NotScanned;
-                        if(flag)
+                        enabled = node.ScanState == enumTopologyNodeScanState.NotScanned;
+                        if(enabled)
                             break;
                         }
                     }
                 subm = new MenuItem(clsHelper.GetString(m_Addin, enumLanguageId.MenuScanDevice));
-                subm.Enabled = flag;
+                subm.Enabled = enabled;
                 subm.Click += ScanDeviceNode_Click;
                 conmenu.MenuItems.Add(subm);
                 }
@@ -1077,32 +1077,32 @@ private void ClearErrorLog()
             conmenu.MenuItems.Add(subm);
 
             // check if the current node is a dtm
-            flag = m_ProjectNode != null && m_ProjectNode.NodeTyp != QuaneVelEnumProjectNodeTyp.Channel;
-            flag1 = flag;
-            if(flag1)
-                flag1 = m_ProjectNode.CatalogueObject.UseCaseSupported(QuaneVelEnumDeviceUseCase.Commissioning);
+            enabled = m_ProjectNode != null && m_ProjectNode.NodeTyp != QuaneVelEnumProjectNodeTyp.Channel;
+            transferenabled = enabled;
+            if(transferenabled)
+                transferenabled = m_ProjectNode.CatalogueObject.UseCaseSupported(QuaneVelEnumDeviceUseCase.Commissioning);
             // check if the current node is a device
             if(m_ProjectNode != null && m_ProjectNode.NodeTyp == QuaneVelEnumProjectNodeTyp.Device)
                 {
                 // check if the node is replacable
-                flag = m_ProjectNode.CatalogueObject.UseCaseSupported(QuaneVelEnumDeviceUseCase.Replacing);
-                if(flag)
+                enabled = m_ProjectNode.CatalogueObject.UseCaseSupported(QuaneVelEnumDeviceUseCase.Replacing);
+                if(enabled)
                     {
                     // A device with children may be exchanged only if no device, or entry without
                     // a project node, appears in the entries that follow it before the walk stops.
-                    flag = (m_ProjectNode.Children.Count) < 1;
-                    if (flag == false)
+                    enabled = (m_ProjectNode.Children.Count) < 1;
+                    if (enabled == false)
                         { 
                         //view whether donnodes are replacable
                         int pos1 = m_ScanEngine.GetNodePosition(this);
                         clsTopologyNode tempNode = null; 
-                        flag = true;
+                        enabled = true;
                         for (int n = pos1 + 1; n < m_ScanEngine.NodeListCount; n++)
                         {
                             tempNode = m_ScanEngine.NodeList[n];
                             if (tempNode.ProjectNode == null || tempNode.ProjectNode.NodeTyp == QuaneVelEnumProjectNodeTyp.Device)
                             {
-                                flag = false;
+                                enabled = false;
                                 break;
                             }                                    
                             if (tempNode.TreeLevel <= m_TreeLevel)
@@ -1115,25 +1115,25 @@ private void ClearErrorLog()
 
                 subm = new MenuItem(clsHelper.GetString(m_Addin, enumLanguageId.MenuExchangeDevice));
                 subm.Click += ExchangeDevice_Click;
-                subm.Enabled = flag;
+                subm.Enabled = enabled;
                 conmenu.MenuItems.Add(subm);
                 }
             subm = new MenuItem(clsHelper.GetString(m_Addin, enumLanguageId.MenuUploadDevice));
             subm.Click += UploadDevice_Click;
-            subm.Enabled = flag1;
+            subm.Enabled = transferenabled;
             conmenu.MenuItems.Add(subm);
 
             subm = new MenuItem(clsHelper.GetString(m_Addin, enumLanguageId.MenuDownloadDevice));
             subm.Click += DownloadDevice_Click;
-            subm.Enabled = flag1;
+            subm.Enabled = transferenabled;
             conmenu.MenuItems.Add(subm);
 
             // DTM functions
-            flag = m_ProjectNode != null && m_ProjectNode.NodeTyp != QuaneVelEnumProjectNodeTyp.Channel;
+            enabled = m_ProjectNode != null && m_ProjectNode.NodeTyp != QuaneVelEnumProjectNodeTyp.Channel;
             subm = new MenuItem(clsHelper.GetString(m_Addin, enumLanguageId.MenuDTMFunctions));
-            subm.Enabled = flag;
+            subm.Enabled = enabled;
             conmenu.MenuItems.Add(subm);
-            if(flag)
+            if(enabled)
                 {
                 ReadOnlyCollection<QuaneVelMenuItem> col = null;
                 QuaneVelMenuItem dtmmenu = null;
@@ -1514,17 +1514,17 @@ private void ClearErrorLog()
     /// </summary>
     public void SetScanState(enumTopologyNodeScanState scanstate) 
         {
-        bool flag = false;
+        bool changed = false;
         lock(m_LockObject)
             {
             if(m_ScanState != scanstate) 
                 {
                 m_PrevState = m_ScanState;
                 m_ScanState = scanstate;
-                flag = true;
+                changed = true;
                 }
             }
-        if(flag)
+        if(changed)
             {
             switch(scanstate)
                 {
