@@ -145,7 +145,7 @@ namespace PWBaseAddin.TopologyScan.Classes
 
                 try
                 {
-                    ((XmlDocument)xml).Load(fl);
+                    xml.Load(fl);
                 }
                 catch
                 {
@@ -327,8 +327,8 @@ namespace PWBaseAddin.TopologyScan.Classes
 
                 XmlElement xmlRoot = null;
                 XmlElement xmlElement = null;
-                XmlElement xmlElement2 = null;
-                XmlElement xmlElement3 = null;
+                XmlElement xmlNodeElement = null;
+                XmlElement xmlSemanticData = null;
                 XmlDocument docXml = new XmlDocument();
                 XmlAttribute xmlAttrib = null;
 
@@ -363,11 +363,11 @@ namespace PWBaseAddin.TopologyScan.Classes
 
                 foreach (clsDeviceAssignment match in m_List)
                 {
-                    xmlElement2 = docXml.CreateElement(CNODE);
-                    xmlRoot.AppendChild(xmlElement2);
+                    xmlNodeElement = docXml.CreateElement(CNODE);
+                    xmlRoot.AppendChild(xmlNodeElement);
 
                     xmlElement = docXml.CreateElement("CatalogueNode");
-                    xmlElement2.AppendChild(xmlElement);
+                    xmlNodeElement.AppendChild(xmlElement);
 
                     xmlAttrib = docXml.CreateAttribute("name");
                     xmlAttrib.Value = match.CatalogueMatch.CatalogueNode.Name;
@@ -379,13 +379,13 @@ namespace PWBaseAddin.TopologyScan.Classes
                     xmlAttrib.Value = ((int)match.CatalogueMatch.SupportLevel).ToString();
                     xmlElement.Attributes.Append(xmlAttrib);
 
-                    xmlElement3 = docXml.CreateElement("SemanticData");
-                    xmlElement3.InnerXml = match.CatalogueMatch.SemanticIdList.GetXml();
-                    xmlElement.AppendChild(xmlElement3);
+                    xmlSemanticData = docXml.CreateElement("SemanticData");
+                    xmlSemanticData.InnerXml = match.CatalogueMatch.SemanticIdList.GetXml();
+                    xmlElement.AppendChild(xmlSemanticData);
 
                     xmlElement = docXml.CreateElement("SemanticData");
                     xmlElement.InnerXml = match.ScanSemanticIdList.GetXml();
-                    xmlElement2.AppendChild(xmlElement);
+                    xmlNodeElement.AppendChild(xmlElement);
                 }
 
                 docXml.Save(myWriter);
