@@ -91,23 +91,23 @@ namespace PWBaseAddin.TopologyScan.Classes.Actions
 		/// </summary>
 		static public string GetFDT12XslTransformationFile(string protid, IQuaneVelSystemInformation quanevel)
 		{
-			string errormessage = "";
+			string xslfile = "";
 			protid = clsStringUtil.RemoveBraces(protid).ToUpper();
 			if (m_FDT12XSLTransformList.ContainsKey(protid) == false)
 			{
-				errormessage = clsRegistry.GetRegValue(Microsoft.Win32.Registry.LocalMachine, quanevel.LocalMachineRegistryPath + @"TopologyScan", "FDT1.2IdentTransformations", protid, "").ToString();
-				if (errormessage != "")
+				xslfile = clsRegistry.GetRegValue(Microsoft.Win32.Registry.LocalMachine, quanevel.LocalMachineRegistryPath + @"TopologyScan", "FDT1.2IdentTransformations", protid, "").ToString();
+				if (xslfile != "")
 				{
-					errormessage = errormessage.Replace("$(QuaneVelPath)", quanevel.Path);
+					xslfile = xslfile.Replace("$(QuaneVelPath)", quanevel.Path);
 				}
 
-				m_FDT12XSLTransformList.Add(protid, errormessage);
+				m_FDT12XSLTransformList.Add(protid, xslfile);
 			}
 			else
 			{
-				errormessage = m_FDT12XSLTransformList[protid];
+				xslfile = m_FDT12XSLTransformList[protid];
 			}
-			return errormessage;
+			return xslfile;
 		}
 
 
@@ -118,7 +118,7 @@ namespace PWBaseAddin.TopologyScan.Classes.Actions
 		/// </summary>
 		static public string GetFDT121XslTransformationFile(string protid, IQuaneVelSystemInformation quanevel)
 		{
-			string errormessage = "";
+			string xslfile = "";
 
 			protid = clsStringUtil.RemoveBraces(protid).ToUpper();
 
@@ -126,9 +126,9 @@ namespace PWBaseAddin.TopologyScan.Classes.Actions
 			{
 				// First try to find explicite from registry
 
-				errormessage = clsRegistry.GetRegValue(Microsoft.Win32.Registry.LocalMachine, quanevel.LocalMachineRegistryPath + @"TopologyScan", "FDT1.2.1IdentTransformations", protid, "").ToString();
+				xslfile = clsRegistry.GetRegValue(Microsoft.Win32.Registry.LocalMachine, quanevel.LocalMachineRegistryPath + @"TopologyScan", "FDT1.2.1IdentTransformations", protid, "").ToString();
 
-				if (errormessage == "")
+				if (xslfile == "")
 				{
 					// then try to find in standard path
 					string dirname = quanevel.XMLSchemaPath + clsStringUtil.RemoveBraces(protid);
@@ -138,7 +138,7 @@ namespace PWBaseAddin.TopologyScan.Classes.Actions
 						string[] files = Directory.GetFiles(dirname, "*.xsl");
 						// With several stylesheets in the directory, the first file returned by
 						// GetFiles is used.
-						if (files.Length > 0) errormessage = files[0];
+						if (files.Length > 0) xslfile = files[0];
 						else
 						{
 							string text;
@@ -155,17 +155,17 @@ namespace PWBaseAddin.TopologyScan.Classes.Actions
 				}
 				else
 				{
-					errormessage = errormessage.Replace("$(QuaneVelPath)", quanevel.Path);
+					xslfile = xslfile.Replace("$(QuaneVelPath)", quanevel.Path);
 				}
 
-				m_FDT121XSLTransformList.Add(protid, errormessage);
+				m_FDT121XSLTransformList.Add(protid, xslfile);
 			}
 			else
 			{
-				errormessage = m_FDT121XSLTransformList[protid];
+				xslfile = m_FDT121XSLTransformList[protid];
 			}
 
-			return errormessage;
+			return xslfile;
 
 		}
 
