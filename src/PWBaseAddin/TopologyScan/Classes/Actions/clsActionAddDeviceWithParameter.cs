@@ -212,7 +212,7 @@ namespace PWBaseAddin.TopologyScan.Classes.Actions
         {
             clsSemanticId id = null;
             bool error = true;
-            string ready = "";
+            string address = "";
 
             id = m_SemanticIdList.GetItem(enumSemanticId.IdDeviceTag);
 
@@ -245,7 +245,7 @@ namespace PWBaseAddin.TopologyScan.Classes.Actions
 
                     // The raw address is kept so it can be put into the hardware-ident error
                     // message, replacing %s.
-                    ready = id.Value;
+                    address = id.Value;
 
                     if (m_ParentProjectNode != null)
                     {
@@ -377,7 +377,7 @@ namespace PWBaseAddin.TopologyScan.Classes.Actions
                                         if (subtopology2 != null)
                                         {
                                             XmlElement device = null;
-                                            string leerlist = "";
+                                            string devicelist = "";
 
                                             // Setting done here skips the parameter-based fallback
                                             // below, even if the XML call later reports an error.
@@ -387,17 +387,17 @@ namespace PWBaseAddin.TopologyScan.Classes.Actions
                                             // quotes or & cannot break the attribute. The device
                                             // is identified by the project node Id used as the
                                             // system tag.
-                                            leerlist = "<?xml version=\"1.0\" encoding=\"UTF-8\"?>\n<FDT xmlns=\"x-schema:DTMDeviceListSchema.xml\" xmlns:fdt=\"x-schema:FDTDataTypesSchema.xml\">\n<DeviceList>\n<Device fdt:systemTag=\"" + m_NewProjectNode.Id + "\">\n<BusAddressList>\n<BusAddress fdt:busAddress=\"" + System.Web.HttpUtility.HtmlEncode(id.Value) + "\"/>\n</BusAddressList>\n</Device>\n</DeviceList>\n</FDT>\n";
+                                            devicelist = "<?xml version=\"1.0\" encoding=\"UTF-8\"?>\n<FDT xmlns=\"x-schema:DTMDeviceListSchema.xml\" xmlns:fdt=\"x-schema:FDTDataTypesSchema.xml\">\n<DeviceList>\n<Device fdt:systemTag=\"" + m_NewProjectNode.Id + "\">\n<BusAddressList>\n<BusAddress fdt:busAddress=\"" + System.Web.HttpUtility.HtmlEncode(id.Value) + "\"/>\n</BusAddressList>\n</Device>\n</DeviceList>\n</FDT>\n";
 
-                                            leerlist = modFdtCall.SetChildrenAddresses(m_ParentProjectNode, subtopology2, leerlist);
+                                            devicelist = modFdtCall.SetChildrenAddresses(m_ParentProjectNode, subtopology2, devicelist);
 
                                             // An empty reply leaves error as true. This leads to
                                             // an address issue, or to a hardware-ident failure.
-                                            if (leerlist != "")
+                                            if (devicelist != "")
                                             {
                                                 clsXml xmllist = new clsXml("devList", "x-schema:DTMDeviceListSchema.xml");
 
-                                                xmllist.XmlStream = leerlist;
+                                                xmllist.XmlStream = devicelist;
 
                                                 device = xmllist.GetFirstElement("devList:FDT/devList:DeviceList", null);
 
@@ -530,7 +530,7 @@ namespace PWBaseAddin.TopologyScan.Classes.Actions
             {
                 if (error)
                 {
-                    SetException(new QuaneVelExceptionUserMessage(clsHelper.GetString(this.Addin, enumLanguageId.ScanHardwareIdentDeviceAddressError).Replace("%s", ready)));
+                    SetException(new QuaneVelExceptionUserMessage(clsHelper.GetString(this.Addin, enumLanguageId.ScanHardwareIdentDeviceAddressError).Replace("%s", address)));
                     SetState(enumActionState.Error);
                 }
                 else
