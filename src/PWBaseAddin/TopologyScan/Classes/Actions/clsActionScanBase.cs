@@ -853,7 +853,7 @@ namespace PWBaseAddin.TopologyScan.Classes.Actions
                 for (int i = 0; i < cataloguelist.Count; i++)
                 {
                     string identinfo = null;
-                    ReadOnlyCollection<Fdt.Dtm.DeviceIdentInfo> releasenoteinfo = null;
+                    ReadOnlyCollection<Fdt.Dtm.DeviceIdentInfo> identinfolist = null;
 
                     catalogueobj = cataloguelist[i];
 
@@ -941,28 +941,28 @@ namespace PWBaseAddin.TopologyScan.Classes.Actions
                                             }
                                             else if (info is ReadOnlyCollection<Fdt.Dtm.DeviceIdentInfo>) // FDT 1.1; device identification information from DTM; more than one device (FDT 1.2 compatibility)
                                             {
-                                                releasenoteinfo = info as ReadOnlyCollection<Fdt.Dtm.DeviceIdentInfo>;
+                                                identinfolist = info as ReadOnlyCollection<Fdt.Dtm.DeviceIdentInfo>;
                                                    
                                                 // An empty collection is treated as a failure and
                                                 // logged, not as zero devices.
-                                                if ((releasenoteinfo != null) && (releasenoteinfo.Count == 0)) // invalid
+                                                if ((identinfolist != null) && (identinfolist.Count == 0)) // invalid
                                                 {
-                                                    releasenoteinfo = null;
+                                                    identinfolist = null;
                                                     trerr = "Empty device info";
                                                 }
                                             }
 
                                             #region catalogue scanresult --> clsCatalogueMatch
 
-                                            if (releasenoteinfo != null)
+                                            if (identinfolist != null)
                                             {
-                                                for (int l = 0; l < releasenoteinfo.Count; l++)
+                                                for (int l = 0; l < identinfolist.Count; l++)
                                                 {
                                                     clsCatalogueMatch cmatch = null;
 
                                                     try
                                                     {
-                                                        cmatch = new clsCatalogueMatch(catalogueobj, m_ProtocolCol[k], null, releasenoteinfo[l]);
+                                                        cmatch = new clsCatalogueMatch(catalogueobj, m_ProtocolCol[k], null, identinfolist[l]);
                                                     }
                                                     catch (Exception ex)
                                                     {
