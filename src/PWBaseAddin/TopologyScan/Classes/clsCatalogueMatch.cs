@@ -400,8 +400,8 @@ namespace PWBaseAddin.TopologyScan.Classes
             int matchvalue = 0;
 
             int semanticcount = 0;
-            int[] m_MatchValueArr = new int[6];
-            int[] m_SemanticCountArr = new int[6];
+            int[] matchvaluearr = new int[6];
+            int[] semanticcountarr = new int[6];
             string[] idname = new string[6];
             bool[] scanavailable = new bool[6];
 
@@ -473,36 +473,36 @@ namespace PWBaseAddin.TopologyScan.Classes
             // Weights: manufacturer 8, type 6, bus protocol version 4, each revision 2, IdValues
             // 2. The empty name in slot 5 routes that slot to the IdValues check.
             idname[0] = ID_BUSPROTOCOLVERSION;
-            m_SemanticCountArr[0] = 4;
+            semanticcountarr[0] = 4;
 
             idname[1] = ID_MANUFACTURER;
-            m_SemanticCountArr[1] = 8;
+            semanticcountarr[1] = 8;
 
             idname[2] = ID_TYPEID;
-            m_SemanticCountArr[2] = 6;
+            semanticcountarr[2] = 6;
 
             idname[3] = ID_SOFTWAREREVISION;
-            m_SemanticCountArr[3] = 2;
+            semanticcountarr[3] = 2;
 
             idname[4] = ID_HARDWAREREVISION;
-            m_SemanticCountArr[4] = 2;
+            semanticcountarr[4] = 2;
 
             idname[5] = "";
-            m_SemanticCountArr[5] = 2;
+            semanticcountarr[5] = 2;
 
             for (int i = 0; i < 6; i++)
             {
 
                 if (idname[i] != "") // handle normal ids
                 {
-                    m_MatchValueArr[i] = SemanticIdMatchValue(idlist, idname[i], m_SemanticCountArr[i], ref semanticcount, out scanavailable[i]);
+                    matchvaluearr[i] = SemanticIdMatchValue(idlist, idname[i], semanticcountarr[i], ref semanticcount, out scanavailable[i]);
                 }
                 else // handle ids expected via idvalues
                 {
-                    m_MatchValueArr[i] = SemanticIdValuesMatchValue(idlist, m_SemanticCountArr[i], ref semanticcount, out scanavailable[i]);
+                    matchvaluearr[i] = SemanticIdValuesMatchValue(idlist, semanticcountarr[i], ref semanticcount, out scanavailable[i]);
                 }
 
-                matchvalue = matchvalue + m_MatchValueArr[i];
+                matchvalue = matchvalue + matchvaluearr[i];
 
             }
 
@@ -525,8 +525,8 @@ namespace PWBaseAddin.TopologyScan.Classes
 
                         // The text shows each id's score and weight as shares of the 50-point id
                         // part, with one decimal place.
-                        m_MatchCalcStr = m_MatchCalcStr + "(" + ((float)m_MatchValueArr[i] / (float)semanticcount * 50.0F).ToString("0.0") + "%/"
-                                                            + ((float)m_SemanticCountArr[i] / (float)semanticcount * 50.0F).ToString("0.0") + "%)";
+                        m_MatchCalcStr = m_MatchCalcStr + "(" + ((float)matchvaluearr[i] / (float)semanticcount * 50.0F).ToString("0.0") + "%/"
+                                                            + ((float)semanticcountarr[i] / (float)semanticcount * 50.0F).ToString("0.0") + "%)";
                     }
                 }
                 // The cast truncates, so the id part can be slightly low. A negative sum lowers
